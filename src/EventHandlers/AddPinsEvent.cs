@@ -1,0 +1,76 @@
+using System;
+using System.Collections.Generic;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using TordaTro.helper;
+using System.Windows.Media;
+using Color = System.Windows.Media.Color;
+
+namespace TordaTro.EventHandlers
+{
+	/// <summary>
+	/// This class is used to generate the pins in the model in Revit
+	/// </summary>
+	public class AddPinsEvent : IEventHandler
+	{
+		private ExternalEvent extEvent;
+
+		private Autodesk.Revit.DB.FamilySymbol pinSymbol;
+		
+		private List<Tuple<XYZ, Color>> pins;
+
+		private Action<List<FamilyInstance>> callback;
+		
+		internal AddPinsEvent(List<Tuple<XYZ, Color>> pins, FamilySymbol pinSymbol, Action<List<FamilyInstance>> callback)
+		{
+			this.pins = pins;
+			this.pinSymbol = pinSymbol;
+			this.callback = callback;
+			extEvent = ExternalEvent.Create(this);
+		}
+
+		~AddPinsEvent()
+		{
+			extEvent.Dispose();
+		}
+
+		public void Raise()
+		{
+			extEvent.Raise();
+		}
+
+		public void Execute(UIApplication app)
+		{
+			UIDocument uidoc = app.ActiveUIDocument;
+			Transaction t = new Transaction(uidoc.Document);
+			t.Start("Add pin");
+			if (pins?.Count > 0 && pinSymbol != null)
+			{
+				// A family symbol must be active before instances of it can be placed.
+				if (!pinSymbol.IsActive)
+				{
+					pinSymbol.Activate();
+				}
+				List<FamilyInstance> pinInstances = new List<FamilyInstance>();
+				foreach (Tuple<XYZ, Color> Pin in pins )
+                {
+					FamilyInstance pinInstance = uidoc.Document.Create.NewFamilyInstance(Pin.Item1, pinSymbol, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
+
+					Color col= Pin.Item2;
+					uidoc.ActiveView.SetElementOverrides(pinInstance.Id, ColorHelper.GeneratePinOGS(col, uidoc.Document));
+					pinInstances.Add(pinInstance);
+                }
+				
+				// The commit and callback happen only when there are pins and a symbol; otherwise
+				// the started transaction is never committed and the callback is not invoked.
+				t.Commit();
+				uidoc.RefreshActiveView();
+				callback(pinInstances);
+			}
+		}
+		public string GetName()
+		{
+			return "3D Repo Add Pin Event";
+		}
+	}
+}

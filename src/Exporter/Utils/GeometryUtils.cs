@@ -1,0 +1,167 @@
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.DB;
+using TordaTro.Exporter.DataStructures;
+using TordaTro.Exporter.Wrappers;
+using Face = TordaTro.Exporter.DataStructures.Face;
+using Primitive = RepoFileExporter.dataStructures.Geometry.Primitive;
+
+namespace TordaTro.Exporter.Utils
+{
+    public static class GeometryUtils
+    {
+        /// <summary>
+        /// Replaces each vertex with a new one holding only the moved position, so normals and UVs
+        /// are lost.
+        /// </summary>
+        internal static void TransformMesh(Transform transform, ref MeshWrapper mesh)
+        {
+            for (var i = 0; i < mesh.Vertices.Count; i++)
+            {
+                var verticePos = transform.OfPoint(mesh.Vertices[i].Position);
+                mesh.Vertices[i] = new Vertex(verticePos);
+            }
+        }
+
+        /// <summary>
+        /// Clips line meshes to the box in the box's local space; segments fully outside are
+        /// dropped and crossing ones are cut at the boundary.
+        /// </summary>
+        internal static void ClipLinesMeshWrapper(BoundingBoxXYZ bbox, MeshWrapper meshWrapper, bool ignoreZ)
+        {
+            if (meshWrapper.Type != Primitive.Line)
+            {
+                // Only relevant for curves.
+                return;
+            }
+            
+            // The box extents are local, so points are moved into box space first and moved back
+            // at the end.
+            TransformMesh(bbox.Transform.Inverse, ref meshWrapper);
+
+            var intersectedFaces = new List<Face>();
+            var intersectedVertices = new List<Vertex>();
+
+
+            foreach (Face face in meshWrapper.Faces)
+            {
+                var edge0 = meshWrapper.Vertices[face.Index0];
+                var edge1 = meshWrapper.Vertices[face.Index1];
+                
+                var is0InsideBBox = IsPointInsideBbox(bbox, edge0.Position, ignoreZ);
+                var is1InsideBBox = IsPointInsideBbox(bbox, edge1.Position, ignoreZ);
+
+                if (is0InsideBBox || is1InsideBBox) // at least one point is inside the bbox
+                {
+                    if (!is0InsideBBox || !is1InsideBBox) // at least one point is outside the bbox
+                    {
+                        // Only one end is replaced, so a segment whose two ends both lie outside
+                        // is never reached here.
+                        var intersection = GetLineBboxIntersection(bbox.Min, bbox.Max, edge0.Position, edge1.Position, true);
+                        if (intersection != null)
+                        {
+                            if (is0InsideBBox) edge1.Position = intersection;
+                            else edge0.Position = intersection;
+                        }
+                    }
+                    // Each kept segment gets its own two vertices, so shared vertices are
+                    // duplicated.
+                    var faceIndex = (intersectedVertices.Count);
+                    intersectedVertices.Add(edge0); 
+                    intersectedVertices.Add(edge1);
+                    intersectedFaces.Add(new Face(faceIndex, faceIndex+1));
+                }
+            }
+
+            meshWrapper.Vertices.Clear();
+            meshWrapper.Faces.Clear();
+            meshWrapper.Vertices.AddRange(intersectedVertices);
+            meshWrapper.Faces.AddRange(intersectedFaces);
+
+            TransformMesh(bbox.Transform, ref meshWrapper);
+        }
+
+
+        /// <summary>
+        /// Points within epsilon of a face count as inside, so points lying on the boundary are not
+        /// dropped through rounding.
+        /// </summary>
+        internal static bool IsPointInsideBbox(BoundingBoxXYZ bbox, XYZ point, bool ignoreZ = false, double epsilon = 0.00001)
+        {
+            bool inX = point.X >= bbox.Min.X - epsilon && point.X <= bbox.Max.X + epsilon;
+            bool inY = point.Y >= bbox.Min.Y - epsilon && point.Y <= bbox.Max.Y + epsilon;
+            bool inZ = ignoreZ || (point.Z >= bbox.Min.Z - epsilon && point.Z <= bbox.Max.Z + epsilon);
+            
+            return inX && inY && inZ;
+            
+        }
+
+        /// <summary>
+        /// Returns the first crossing found in the order min X, min Y, min Z, max X, max Y, max Z,
+        /// or null if the segment lies wholly beyond one side.
+        /// </summary>
+        public static XYZ GetLineBboxIntersection(XYZ bboxMin, XYZ bboxMax, XYZ lineStart, XYZ lineEnd, bool ignoreZ)
+        {
+            XYZ getIntersection(double fDst1, double fDst2, XYZ P1, XYZ P2) {  
+                // The same sign at both ends means the plane is not crossed; example: distances -2
+                // and 6 give t = 0.25, a quarter of the way along.
+                if ((fDst1 * fDst2) >= 0.0 || fDst1 == fDst2) return null;  
+                return P1 + (P2 - P1) * ( -fDst1 / (fDst2 - fDst1 ));  
+            }
+
+            if (lineEnd.X < bboxMin.X && lineStart.X < bboxMin.X ||
+                lineEnd.X > bboxMax.X && lineStart.X > bboxMax.X ||
+                lineEnd.Y < bboxMin.Y && lineStart.Y < bboxMin.Y ||
+                lineEnd.Y > bboxMax.Y && lineStart.Y > bboxMax.Y ||
+                !ignoreZ && lineEnd.Z < bboxMin.Z && lineStart.Z < bboxMin.Z ||
+                !ignoreZ && lineEnd.Z > bboxMax.Z && lineStart.Z > bboxMax.Z)
+            {
+                return null;
+            }
+
+            XYZ intersectionPoint = getIntersection(lineStart.X - bboxMin.X, lineEnd.X - bboxMin.X, lineStart, lineEnd);
+            if (intersectionPoint == null)
+            {
+                intersectionPoint = getIntersection(lineStart.Y - bboxMin.Y, lineEnd.Y - bboxMin.Y, lineStart, lineEnd);
+            }
+            if (intersectionPoint == null && !ignoreZ)
+            {
+                intersectionPoint = getIntersection(lineStart.Z - bboxMin.Z, lineEnd.Z - bboxMin.Z, lineStart, lineEnd);
+            }
+            if (intersectionPoint == null)
+            {
+                intersectionPoint = getIntersection(lineStart.X - bboxMax.X, lineEnd.X - bboxMax.X, lineStart, lineEnd);
+            }
+            if (intersectionPoint == null)
+            {
+                intersectionPoint = getIntersection(lineStart.Y - bboxMax.Y, lineEnd.Y - bboxMax.Y, lineStart, lineEnd);
+            }
+            if (intersectionPoint == null)
+            {
+                if (ignoreZ)
+                {
+                    return null;
+                }
+
+                intersectionPoint = getIntersection(lineStart.Z - bboxMax.Z, lineEnd.Z - bboxMax.Z, lineStart, lineEnd);
+            }
+
+            return intersectionPoint;
+        }
+
+        /// <summary>
+        /// Projects each vertex onto the box plane at local Z = offset, keeping its local X and Y.
+        /// </summary>
+        internal static void FlattenVerticesOn2DBoundingBox(IEnumerable<Vertex> vertices, Transform bboxTransform, double offset = 0)
+        {
+            // useful for sections, because curves tend to be in the middle of the section, with a Z coordinate = 0
+            foreach (Vertex vertex in vertices)
+            {
+                var revertedPosition = bboxTransform.Inverse.OfPoint(vertex.Position);
+                var newPosition = new XYZ(revertedPosition.X, revertedPosition.Y, offset);
+                newPosition = bboxTransform.OfPoint(newPosition);
+                vertex.Position = newPosition;
+            }
+        }
+    }
+}
