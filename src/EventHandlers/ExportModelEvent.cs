@@ -24,7 +24,7 @@ namespace TordaTro.EventHandlers
 
 		private string destinationPath;
 
-		private Units units = Units.Metre;
+		private Units units = Units.Meters;
 
 		private int levelOfDetail = 8;
 

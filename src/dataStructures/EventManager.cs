@@ -6,6 +6,7 @@ using PluginResources.dataStructures;
 using TordaTro.eventHandlers;
 using TordaTro.EventHandlers;
 using repoInterface;
+using Units = repoInterface.Units;
 
 namespace TordaTro.dataStructures
 {

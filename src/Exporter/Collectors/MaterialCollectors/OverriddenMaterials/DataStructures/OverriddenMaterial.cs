@@ -32,7 +32,7 @@ namespace TordaTro.Exporter.Collectors.MaterialCollectors.OverriddenMaterials.Da
             ProjectionLineWeight = new OverriddenMaterialLineWeight(overrideGraphicSettings.ProjectionLineWeight);
             // Any halftone setting maps to a single level. Levels accumulate only when layers are
             // merged in Update.
-            HalftoneType = overrideGraphicSettings.Halftone ? HalftoneType.Halftone25 : HalftoneType.None;
+            HalftoneType = overrideGraphicSettings.Halftone ? HalftoneType.Single : HalftoneType.None;
 
             Transparency = overrideGraphicSettings.Transparency;
         }

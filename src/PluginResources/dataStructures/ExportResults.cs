@@ -1,0 +1,9 @@
+namespace PluginResources.dataStructures
+{
+  /// <summary>
+  /// Result of an export; the host always reports it as null.
+  /// </summary>
+  public class ExportResults
+  {
+  }
+}
