@@ -55,6 +55,7 @@ namespace RevitHost
       Console.WriteLine("CanOverrideMaterial: " + manager.CanOverrideMaterial);
       Console.WriteLine("CanExportTextures: " + manager.CanExportTextures);
 
+      ShowScreenshot(manager);
       Console.WriteLine("OnShutdown: " + app.OnShutdown(controlled));
       return 0;
     }
@@ -73,6 +74,20 @@ namespace RevitHost
       }
       var t = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
       return new Mesh(v, t) { MaterialElementId = material };
+    }
+
+    /// <summary>
+    /// Screenshot: a PNG of the 3D view's window, saved in the temp folder.
+    /// </summary>
+    private static void ShowScreenshot(IProgramInteractionManager manager)
+    {
+      string path = null;
+      manager.GetScreenshot(p => path = p);
+      Idle();
+      using (var image = System.Drawing.Image.FromFile(path))
+      {
+        Console.WriteLine("GetScreenshot: " + path + " (" + image.Width + " x " + image.Height + ")");
+      }
     }
   }
 }
