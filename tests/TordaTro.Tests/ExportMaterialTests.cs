@@ -1,0 +1,99 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Visual;
+using Newtonsoft.Json.Linq;
+using PluginResources;
+using PluginResources.dataStructures;
+using Xunit;
+using Color = Autodesk.Revit.DB.Color;
+using Units = repoInterface.Units;
+
+namespace TordaTro.Tests
+{
+  /// <summary>The 3D export's materials, overrides, textures, decals, RPC content and model curves, through App.</summary>
+  public class ExportMaterialTests
+  {
+    private static readonly string Dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tordatro-mat-" + Guid.NewGuid())).FullName;
+
+    private static JObject Export(Host host, bool textures = false)
+    {
+      var path = Path.Combine(Dir, Guid.NewGuid() + ".json");
+      Exception error = null;
+      host.Manager.ExportToFile(new ExportOptions(path, Units.Meters, textures, Utility.LevelOfDetail.High, new List<Exportable2DView>()), p => { }, m => { }, (r, e) => error = e);
+      host.Idle();
+      Assert.Null(error);
+      return JObject.Parse(File.ReadAllText(path));
+    }
+
+    private static Element Add(Host host, string name, GeometryObject geometry, Category category = null) =>
+      host.Doc.AddElement(new Element(name) { Category = category ?? host.Wall.Category, Geometry = new GeometryElement(new[] { geometry }) });
+
+    private static JToken Geometry(JObject file, string name) => file["nodes"].Single(n => (string)n["name"] == name)["geometry"];
+
+    private static JToken MaterialOf(JObject file, string name) => file["materials"][(int)Geometry(file, name)["material"]];
+
+    /// <summary>The diffuse colour as 0..255 channels.</summary>
+    private static int[] Rgb(JToken material) => material["diffuse"].Take(3).Select(c => (int)Math.Round((float)c * 255)).ToArray();
+
+    private static Mesh Box(ElementId material, Color color = null) => new Mesh(Host.Box(XYZ.Zero, new XYZ(1, 1, 1), material).Vertices, Host.Box(XYZ.Zero, new XYZ(1, 1, 1), material).TriangleIndices) { MaterialElementId = material, Color = color ?? new Color(127, 127, 127) };
+
+    private static string Png(string name, int width, int height)
+    {
+      var path = Path.Combine(Dir, name);
+      using (var bitmap = new Bitmap(width, height))
+      {
+        bitmap.Save(path, System.Drawing.Imaging.ImageFormat.Png);
+      }
+      return path;
+    }
+
+    private static Asset Bitmap(string path, params AssetProperty[] more) =>
+      new Asset("UnifiedBitmapSchema", new AssetProperty[] { new AssetPropertyString("unifiedbitmap_Bitmap", path) }.Concat(more).ToArray());
+
+    private static T Connect<T>(T property, Asset asset) where T : AssetProperty
+    {
+      property.AddConnectedAsset(asset);
+      return property;
+    }
+
+    [Fact]
+    public void EqualMaterialsAreWrittenOnceAndAnInvalidColourTurnsGreyWithOneWarning()
+    {
+      var host = new Host().WithSampleModel();
+      host.Material.Transparency = 30;
+      host.Material.Smoothness = 64;
+      Add(host, "Wall 2", Box(host.Material.Id));
+      Add(host, "Not a material", Box(host.Level.Id, new Color(10, 20, 30)));
+      Add(host, "No material", Box(ElementId.InvalidElementId, new Color(10, 20, 30)));
+      Add(host, "Invalid 1", Box(host.Plan.Id, Color.InvalidColorValue));
+      Add(host, "Invalid 2", Box(ElementId.InvalidElementId, Color.InvalidColorValue));
+      var error = Console.Error;
+      var log = new StringWriter();
+      Console.SetError(log);
+      JObject file;
+      try
+      {
+        file = Export(host);
+      }
+      finally
+      {
+        Console.SetError(error);
+      }
+
+      Assert.Equal(3, file["materials"].Count());
+      Assert.Equal(new[] { 200, 100, 50 }, Rgb(MaterialOf(file, "Wall 1")));
+      Assert.Equal(0.3, (double)MaterialOf(file, "Wall 1")["transparency"], 3);
+      Assert.Equal(0.5, (double)MaterialOf(file, "Wall 1")["shininess"], 3);
+      Assert.Equal(Geometry(file, "Wall 1")["material"], Geometry(file, "Wall 2")["material"]);
+      Assert.Equal(new[] { 10, 20, 30 }, Rgb(MaterialOf(file, "Not a material")));
+      Assert.Equal(Geometry(file, "Not a material")["material"], Geometry(file, "No material")["material"]);
+      Assert.Equal(new[] { 128, 128, 128 }, Rgb(MaterialOf(file, "Invalid 1")));
+      Assert.Equal(Geometry(file, "Invalid 1")["material"], Geometry(file, "Invalid 2")["material"]);
+      Assert.Single(log.ToString().Split('\n'), l => l.Contains("Failed to export some materials"));
+    }
+  }
+}
