@@ -95,5 +95,80 @@ namespace TordaTro.Tests
       Assert.Equal(Geometry(file, "Invalid 1")["material"], Geometry(file, "Invalid 2")["material"]);
       Assert.Single(log.ToString().Split('\n'), l => l.Contains("Failed to export some materials"));
     }
+
+    [Fact]
+    public void ElementOverridesBeatFiltersBeatCategoriesWithHalftoneStepsAndColoursOnlyWhereTheStyleAllows()
+    {
+      var host = new Host().WithSampleModel();
+      var doc = host.Doc;
+      var view = host.View3D;
+      var solid = doc.AddElement(new FillPatternElement("Solid", new FillPattern(true))).Id;
+      var hatch = doc.AddElement(new FillPatternElement("Hatch", new FillPattern(false))).Id;
+      Add(host, "Wall 2", Box(host.Material.Id));
+      Add(host, "Wall 3", Box(host.Material.Id));
+      var filter = doc.AddElement(new ParameterFilterElement("Not wall 3", new[] { host.Wall.Category.Id }, new ElementFilter(e => e.Name != "Wall 3")));
+      view.AddFilter(filter.Id);
+      view.SetCategoryOverrides(host.Wall.Category.Id, new OverrideGraphicSettings().SetSurfaceForegroundPatternId(hatch).SetSurfaceForegroundPatternColor(new Color(9, 9, 9))
+        .SetSurfaceBackgroundPatternId(solid).SetSurfaceBackgroundPatternColor(new Color(255, 0, 0)));
+      view.SetFilterOverrides(filter.Id, new OverrideGraphicSettings().SetSurfaceForegroundPatternId(solid).SetSurfaceForegroundPatternColor(new Color(0, 255, 0))
+        .SetSurfaceBackgroundPatternId(solid).SetSurfaceBackgroundPatternColor(new Color(255, 255, 0)).SetHalftone(true));
+      view.SetElementOverrides(host.Wall.Id, new OverrideGraphicSettings().SetSurfaceForegroundPatternId(solid).SetSurfaceForegroundPatternColor(new Color(0, 0, 255))
+        .SetHalftone(true).SetSurfaceTransparency(40));
+
+      var file = Export(host);
+      Assert.Equal(new[] { 191, 191, 255 }, Rgb(MaterialOf(file, "Wall 1")));
+      Assert.Equal(0.4, (double)MaterialOf(file, "Wall 1")["transparency"], 3);
+      Assert.Equal(new[] { 127, 255, 127 }, Rgb(MaterialOf(file, "Wall 2")));
+      Assert.Equal(new[] { 255, 0, 0 }, Rgb(MaterialOf(file, "Wall 3")));
+
+      view.DisplayStyle = DisplayStyle.Realistic;
+      var t = new Transaction(doc);
+      t.Start("Realistic");
+      t.Commit();
+      Assert.False(host.Manager.CanOverrideMaterial);
+      file = Export(host);
+      Assert.Equal(new[] { 200, 100, 50 }, Rgb(MaterialOf(file, "Wall 1")));
+      Assert.Equal(0.4, (double)MaterialOf(file, "Wall 1")["transparency"], 3);
+      Assert.Equal(new[] { 200, 100, 50 }, Rgb(MaterialOf(file, "Wall 3")));
+    }
+
+    [Fact]
+    public void TexturesComeFromTheListedDiffuseElseTheLastBitmapOnceAFileWithTheirTransformOnTheUVs()
+    {
+      var host = new Host().WithSampleModel();
+      var doc = host.Doc;
+      var diffuse = Png("diffuse.png", 2, 2);
+      var other = Png("other.png", 4, 1);
+      var meter = UnitTypeId.Meters;
+      var generic = doc.AddElement(new AppearanceAssetElement("Generic", new Asset("GenericSchema",
+        Connect(new AssetPropertyReference("generic_bump_map"), Bitmap(other)),
+        Connect(new AssetPropertyReference("generic_diffuse"), Bitmap(diffuse + "|" + other,
+          new AssetPropertyDistance("texture_RealWorldScaleX", 0.6096, meter), new AssetPropertyDistance("texture_RealWorldScaleY", 0.6096, meter),
+          new AssetPropertyDistance("texture_RealWorldOffsetX", 0.3048, meter), new AssetPropertyDistance("texture_RealWorldOffsetY", 0.3048, meter),
+          new AssetPropertyDistance("texture_WAngle", 90, UnitTypeId.Degrees))),
+        new AssetPropertyString("generic_comment", "")))).Id;
+      host.Material.AppearanceAssetId = generic;
+      var wood = doc.AddElement(new AppearanceAssetElement("Wood", new Asset("HardwoodSchema",
+        Connect(new AssetPropertyReference("hardwood_imperfections"), Bitmap(other)), new AssetPropertyString("hardwood_comment", ""))));
+      var woodMaterial = doc.AddElement(new Material("Oak") { AppearanceAssetId = wood.Id });
+      var brick = doc.AddElement(new Material("Brick") { Color = new Color(90, 30, 20), AppearanceAssetId = generic });
+      var plain = doc.AddElement(new Material("Plain"));
+      Add(host, "Oak", Box(woodMaterial.Id));
+      Add(host, "Brick", Box(brick.Id));
+      var seeThrough = new OverrideGraphicSettings().SetSurfaceTransparency(60);
+      host.View3D.SetElementOverrides(Add(host, "Plain", Box(plain.Id)).Id, seeThrough);
+      host.View3D.SetElementOverrides(host.Wall.Id, seeThrough);
+
+      var file = Export(host, true);
+      var textures = file["textures"];
+      Assert.Equal(new[] { diffuse, other }, textures.Select(x => (string)x["name"]));
+      Assert.Equal(new[] { 2, 2, 4, 1 }, textures.SelectMany(x => new[] { (int)x["width"], (int)x["height"] }));
+      Assert.Equal(new[] { 0, 1, 0, -1 }, new[] { "Wall 1", "Oak", "Brick", "Plain" }.Select(n => (int)MaterialOf(file, n)["texture"]));
+      Assert.Equal(0, (double)MaterialOf(file, "Wall 1")["transparency"], 3);
+      Assert.Equal(0.6, (double)MaterialOf(file, "Plain")["transparency"], 3);
+      // Wall 1's first points (0,0) and (10,0) ft: turned a quarter, tiles of 2 ft, offset 1 ft.
+      var uvs = Geometry(file, "Wall 1")["uvs"].Take(4).Select(v => (double)v).ToArray();
+      Assert.Equal(new[] { -0.5, -0.5, -0.5, 4.5 }, uvs.Select(v => Math.Round(v, 4)));
+    }
   }
 }
