@@ -170,5 +170,90 @@ namespace TordaTro.Tests
       var uvs = Geometry(file, "Wall 1")["uvs"].Take(4).Select(v => (double)v).ToArray();
       Assert.Equal(new[] { -0.5, -0.5, -0.5, 4.5 }, uvs.Select(v => Math.Round(v, 4)));
     }
+
+    [Fact]
+    public void ADecalOnAMaterialNodeBecomesATexturedQuad()
+    {
+      var host = new Host().WithSampleModel();
+      var image = Png("decal.png", 3, 2);
+      var corners = new[] { new XYZ(0, -1, 0), new XYZ(5, -1, 0), new XYZ(5, -1, 5), new XYZ(0, -1, 5) };
+      var decal = host.Doc.AddElement(new Element("Decal")
+      {
+        Category = new Category(BuiltInCategory.OST_GenericModel, "Generic Models", CategoryType.Model),
+        Geometry = new GeometryElement(corners.Select((p, i) => Line.CreateBound(p, corners[(i + 1) % 4])))
+      });
+      var decalAppearance = new Asset("DecalAppearance", Connect(new AssetPropertyReference("decApp_diffuse"), Bitmap(image + "|x")));
+      ((Mesh)host.Wall.Geometry.Single()).AppearanceOverride = new Asset("Override",
+        new AssetPropertyInteger("materialId", decal.Id.IntegerValue), Connect(new AssetPropertyReference("decal-1"), decalAppearance));
+
+      var file = Export(host);
+      var quad = Geometry(file, "Decal");
+      Assert.Equal("triangles", (string)quad["primitive"]);
+      Assert.Equal(new[] { 0, 1, 2, 0, 2, 3 }, quad["faces"].Select(f => (int)f));
+      Assert.Equal(new[] { 0, 1, 1, 1, 1, 0, 0, 0 }, quad["uvs"].Select(f => (int)f));
+      Assert.Equal(new[] { 0, -0.3048, 0, 1.524, -0.3048, 0 }, quad["vertices"].Take(6).Select(v => Math.Round((double)v, 4)));
+      Assert.Equal(0, (int)MaterialOf(file, "Decal")["texture"]);
+      Assert.Equal(image, (string)file["textures"].Single()["name"]);
+    }
+
+    [Fact]
+    public void RPCContentBecomesTrianglesFromItsGeometry()
+    {
+      var host = new Host().WithSampleModel();
+      var entourage = new Category(BuiltInCategory.OST_Entourage, "Entourage", CategoryType.Model);
+      var person = host.Doc.AddElement(new Element("Person")
+      {
+        Category = entourage,
+        IsRPC = true,
+        Geometry = new GeometryElement(new[] { new GeometryInstance(new GeometryElement(new[] { Box(ElementId.InvalidElementId) }), Transform.CreateTranslation(new XYZ(5, 0, 0))) })
+      });
+      var solid = host.Doc.AddElement(new FillPatternElement("Solid", new FillPattern(true))).Id;
+      host.View3D.SetCategoryOverrides(entourage.Id, new OverrideGraphicSettings().SetSurfaceForegroundPatternId(solid).SetSurfaceForegroundPatternColor(new Color(0, 128, 0)));
+
+      var file = Export(host);
+      var mesh = Geometry(file, "Person");
+      Assert.Equal("triangles", (string)mesh["primitive"]);
+      Assert.Equal(36, mesh["faces"].Count());
+      Assert.Equal(108, mesh["vertices"].Count());
+      Assert.Equal(new[] { 1.524, 0, 0 }, mesh["vertices"].Take(3).Select(v => Math.Round((double)v, 4)));
+      Assert.Equal(new[] { 0, 128, 0 }, Rgb(MaterialOf(file, "Person")));
+    }
+
+    [Fact]
+    public void AModelCurveWithADashedStyleBecomesDashedLinesScaledByTheView()
+    {
+      var host = new Host().WithSampleModel();
+      var doc = host.Doc;
+      var dash = doc.AddElement(new LinePatternElement("Dash", new LinePattern(new[] { new LinePatternSegment(LinePatternSegmentType.Dash, 0.01), new LinePatternSegment(LinePatternSegmentType.Space, 0.01) })));
+      var lines = new Category(BuiltInCategory.OST_Lines, "Lines", CategoryType.Model) { LineColor = new Color(0, 0, 255) };
+      lines.SetLineWeight(5, GraphicsStyleType.Projection);
+      lines.SetLinePatternId(dash.Id, GraphicsStyleType.Projection);
+      var style = doc.AddElement(new GraphicsStyle(lines, GraphicsStyleType.Projection));
+      ModelLine Curve(string name, Curve curve)
+      {
+        curve.GraphicsStyleId = style.Id;
+        return doc.AddElement(new ModelLine(curve) { Name = name, Category = lines, LineStyle = style });
+      }
+      Curve("Line", Line.CreateBound(XYZ.Zero, new XYZ(10, 0, 0)));
+      var arc = Curve("Arc", Arc.Create(XYZ.Zero, 10 / Math.PI, 0, Math.PI, XYZ.BasisX, XYZ.BasisY));
+      host.View3D.SetElementOverrides(arc.Id, new OverrideGraphicSettings().SetProjectionLineColor(new Color(255, 0, 0)).SetProjectionLineWeight(9));
+
+      var file = Export(host);
+      double DashLength(JToken geometry)
+      {
+        var v = geometry["vertices"].Select(x => (double)x).ToArray();
+        return geometry["faces"].Select(f => (int)f).ToArray().Select((f, i) => (f, i)).Where(x => x.i % 2 == 0)
+          .Sum(x => Math.Sqrt(Enumerable.Range(0, 3).Sum(k => Math.Pow(v[3 * x.f + k] - v[3 * (int)geometry["faces"][x.i + 1] + k], 2))));
+      }
+      var line = Geometry(file, "Line");
+      Assert.Equal("lines", (string)line["primitive"]);
+      Assert.Equal(10, line["faces"].Count());
+      Assert.Equal(1.524, DashLength(line), 3);
+      Assert.Equal(new[] { 0, 0, 255 }, Rgb(MaterialOf(file, "Line")));
+      Assert.Equal(5, (int)MaterialOf(file, "Line")["lineWeight"]);
+      Assert.Equal(1.524, DashLength(Geometry(file, "Arc")), 3);
+      Assert.Equal(new[] { 255, 0, 0 }, Rgb(MaterialOf(file, "Arc")));
+      Assert.Equal(9, (int)MaterialOf(file, "Arc")["lineWeight"]);
+    }
   }
 }
