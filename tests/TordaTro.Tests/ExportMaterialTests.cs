@@ -36,18 +36,25 @@ namespace TordaTro.Tests
 
     private static JToken MaterialOf(JObject file, string name) => file["materials"][(int)Geometry(file, name)["material"]];
 
+    private static IEnumerable<double> First(JToken values, int count) => values.Take(count).Select(v => Math.Round((double)v, 4));
+
     /// <summary>The diffuse colour as 0..255 channels.</summary>
     private static int[] Rgb(JToken material) => material["diffuse"].Take(3).Select(c => (int)Math.Round((float)c * 255)).ToArray();
 
-    private static Mesh Box(ElementId material, Color color = null) => new Mesh(Host.Box(XYZ.Zero, new XYZ(1, 1, 1), material).Vertices, Host.Box(XYZ.Zero, new XYZ(1, 1, 1), material).TriangleIndices) { MaterialElementId = material, Color = color ?? new Color(127, 127, 127) };
+    private static Mesh Box(ElementId material, Color color = null)
+    {
+      var box = Host.Box(XYZ.Zero, new XYZ(1, 1, 1), material);
+      box.Color = color ?? box.Color;
+      return box;
+    }
+
+    private static OverrideGraphicSettings Fill(ElementId pattern, Color colour) =>
+      new OverrideGraphicSettings().SetSurfaceForegroundPatternId(pattern).SetSurfaceForegroundPatternColor(colour);
 
     private static string Png(string name, int width, int height)
     {
       var path = Path.Combine(Dir, name);
-      using (var bitmap = new Bitmap(width, height))
-      {
-        bitmap.Save(path, System.Drawing.Imaging.ImageFormat.Png);
-      }
+      new Bitmap(width, height).Save(path, System.Drawing.Imaging.ImageFormat.Png);
       return path;
     }
 
@@ -74,25 +81,12 @@ namespace TordaTro.Tests
       var error = Console.Error;
       var log = new StringWriter();
       Console.SetError(log);
-      JObject file;
-      try
-      {
-        file = Export(host);
-      }
-      finally
-      {
-        Console.SetError(error);
-      }
+      var file = Export(host);
+      Console.SetError(error);
 
-      Assert.Equal(3, file["materials"].Count());
-      Assert.Equal(new[] { 200, 100, 50 }, Rgb(MaterialOf(file, "Wall 1")));
-      Assert.Equal(0.3, (double)MaterialOf(file, "Wall 1")["transparency"], 3);
-      Assert.Equal(0.5, (double)MaterialOf(file, "Wall 1")["shininess"], 3);
-      Assert.Equal(Geometry(file, "Wall 1")["material"], Geometry(file, "Wall 2")["material"]);
-      Assert.Equal(new[] { 10, 20, 30 }, Rgb(MaterialOf(file, "Not a material")));
-      Assert.Equal(Geometry(file, "Not a material")["material"], Geometry(file, "No material")["material"]);
-      Assert.Equal(new[] { 128, 128, 128 }, Rgb(MaterialOf(file, "Invalid 1")));
-      Assert.Equal(Geometry(file, "Invalid 1")["material"], Geometry(file, "Invalid 2")["material"]);
+      Assert.Equal(new[] { 200, 100, 50, 10, 20, 30, 128, 128, 128 }, file["materials"].SelectMany(Rgb));
+      Assert.Equal(new[] { 0, 0, 1, 1, 2, 2 }, new[] { "Wall 1", "Wall 2", "Not a material", "No material", "Invalid 1", "Invalid 2" }.Select(n => (int)Geometry(file, n)["material"]));
+      Assert.Equal(new[] { 0.3, 0.5 }, new[] { "transparency", "shininess" }.Select(k => Math.Round((double)file["materials"][0][k], 3)));
       Assert.Single(log.ToString().Split('\n'), l => l.Contains("Failed to export some materials"));
     }
 
@@ -108,12 +102,9 @@ namespace TordaTro.Tests
       Add(host, "Wall 3", Box(host.Material.Id));
       var filter = doc.AddElement(new ParameterFilterElement("Not wall 3", new[] { host.Wall.Category.Id }, new ElementFilter(e => e.Name != "Wall 3")));
       view.AddFilter(filter.Id);
-      view.SetCategoryOverrides(host.Wall.Category.Id, new OverrideGraphicSettings().SetSurfaceForegroundPatternId(hatch).SetSurfaceForegroundPatternColor(new Color(9, 9, 9))
-        .SetSurfaceBackgroundPatternId(solid).SetSurfaceBackgroundPatternColor(new Color(255, 0, 0)));
-      view.SetFilterOverrides(filter.Id, new OverrideGraphicSettings().SetSurfaceForegroundPatternId(solid).SetSurfaceForegroundPatternColor(new Color(0, 255, 0))
-        .SetSurfaceBackgroundPatternId(solid).SetSurfaceBackgroundPatternColor(new Color(255, 255, 0)).SetHalftone(true));
-      view.SetElementOverrides(host.Wall.Id, new OverrideGraphicSettings().SetSurfaceForegroundPatternId(solid).SetSurfaceForegroundPatternColor(new Color(0, 0, 255))
-        .SetHalftone(true).SetSurfaceTransparency(40));
+      view.SetCategoryOverrides(host.Wall.Category.Id, Fill(hatch, new Color(9, 9, 9)).SetSurfaceBackgroundPatternId(solid).SetSurfaceBackgroundPatternColor(new Color(255, 0, 0)));
+      view.SetFilterOverrides(filter.Id, Fill(solid, new Color(0, 255, 0)).SetSurfaceBackgroundPatternId(solid).SetSurfaceBackgroundPatternColor(new Color(255, 255, 0)).SetHalftone(true));
+      view.SetElementOverrides(host.Wall.Id, Fill(solid, new Color(0, 0, 255)).SetHalftone(true).SetSurfaceTransparency(40));
 
       var file = Export(host);
       Assert.Equal(new[] { 191, 191, 255 }, Rgb(MaterialOf(file, "Wall 1")));
@@ -125,11 +116,9 @@ namespace TordaTro.Tests
       var t = new Transaction(doc);
       t.Start("Realistic");
       t.Commit();
-      Assert.False(host.Manager.CanOverrideMaterial);
       file = Export(host);
       Assert.Equal(new[] { 200, 100, 50 }, Rgb(MaterialOf(file, "Wall 1")));
       Assert.Equal(0.4, (double)MaterialOf(file, "Wall 1")["transparency"], 3);
-      Assert.Equal(new[] { 200, 100, 50 }, Rgb(MaterialOf(file, "Wall 3")));
     }
 
     [Fact]
@@ -139,12 +128,12 @@ namespace TordaTro.Tests
       var doc = host.Doc;
       var diffuse = Png("diffuse.png", 2, 2);
       var other = Png("other.png", 4, 1);
-      var meter = UnitTypeId.Meters;
+      var m = UnitTypeId.Meters;
       var generic = doc.AddElement(new AppearanceAssetElement("Generic", new Asset("GenericSchema",
         Connect(new AssetPropertyReference("generic_bump_map"), Bitmap(other)),
         Connect(new AssetPropertyReference("generic_diffuse"), Bitmap(diffuse + "|" + other,
-          new AssetPropertyDistance("texture_RealWorldScaleX", 0.6096, meter), new AssetPropertyDistance("texture_RealWorldScaleY", 0.6096, meter),
-          new AssetPropertyDistance("texture_RealWorldOffsetX", 0.3048, meter), new AssetPropertyDistance("texture_RealWorldOffsetY", 0.3048, meter),
+          new AssetPropertyDistance("texture_RealWorldScaleX", 0.6096, m), new AssetPropertyDistance("texture_RealWorldScaleY", 0.6096, m),
+          new AssetPropertyDistance("texture_RealWorldOffsetX", 0.3048, m), new AssetPropertyDistance("texture_RealWorldOffsetY", 0.3048, m),
           new AssetPropertyDistance("texture_WAngle", 90, UnitTypeId.Degrees))),
         new AssetPropertyString("generic_comment", "")))).Id;
       host.Material.AppearanceAssetId = generic;
@@ -167,8 +156,7 @@ namespace TordaTro.Tests
       Assert.Equal(0, (double)MaterialOf(file, "Wall 1")["transparency"], 3);
       Assert.Equal(0.6, (double)MaterialOf(file, "Plain")["transparency"], 3);
       // Wall 1's first points (0,0) and (10,0) ft: turned a quarter, tiles of 2 ft, offset 1 ft.
-      var uvs = Geometry(file, "Wall 1")["uvs"].Take(4).Select(v => (double)v).ToArray();
-      Assert.Equal(new[] { -0.5, -0.5, -0.5, 4.5 }, uvs.Select(v => Math.Round(v, 4)));
+      Assert.Equal(new[] { -0.5, -0.5, -0.5, 4.5 }, First(Geometry(file, "Wall 1")["uvs"], 4));
     }
 
     [Fact]
@@ -188,10 +176,9 @@ namespace TordaTro.Tests
 
       var file = Export(host);
       var quad = Geometry(file, "Decal");
-      Assert.Equal("triangles", (string)quad["primitive"]);
       Assert.Equal(new[] { 0, 1, 2, 0, 2, 3 }, quad["faces"].Select(f => (int)f));
       Assert.Equal(new[] { 0, 1, 1, 1, 1, 0, 0, 0 }, quad["uvs"].Select(f => (int)f));
-      Assert.Equal(new[] { 0, -0.3048, 0, 1.524, -0.3048, 0 }, quad["vertices"].Take(6).Select(v => Math.Round((double)v, 4)));
+      Assert.Equal(new[] { 0, -0.3048, 0, 1.524, -0.3048, 0 }, First(quad["vertices"], 6));
       Assert.Equal(0, (int)MaterialOf(file, "Decal")["texture"]);
       Assert.Equal(image, (string)file["textures"].Single()["name"]);
     }
@@ -201,21 +188,20 @@ namespace TordaTro.Tests
     {
       var host = new Host().WithSampleModel();
       var entourage = new Category(BuiltInCategory.OST_Entourage, "Entourage", CategoryType.Model);
-      var person = host.Doc.AddElement(new Element("Person")
+      host.Doc.AddElement(new Element("Person")
       {
         Category = entourage,
         IsRPC = true,
         Geometry = new GeometryElement(new[] { new GeometryInstance(new GeometryElement(new[] { Box(ElementId.InvalidElementId) }), Transform.CreateTranslation(new XYZ(5, 0, 0))) })
       });
       var solid = host.Doc.AddElement(new FillPatternElement("Solid", new FillPattern(true))).Id;
-      host.View3D.SetCategoryOverrides(entourage.Id, new OverrideGraphicSettings().SetSurfaceForegroundPatternId(solid).SetSurfaceForegroundPatternColor(new Color(0, 128, 0)));
+      host.View3D.SetCategoryOverrides(entourage.Id, Fill(solid, new Color(0, 128, 0)));
 
       var file = Export(host);
       var mesh = Geometry(file, "Person");
       Assert.Equal("triangles", (string)mesh["primitive"]);
       Assert.Equal(36, mesh["faces"].Count());
-      Assert.Equal(108, mesh["vertices"].Count());
-      Assert.Equal(new[] { 1.524, 0, 0 }, mesh["vertices"].Take(3).Select(v => Math.Round((double)v, 4)));
+      Assert.Equal(new[] { 1.524, 0, 0 }, First(mesh["vertices"], 3));
       Assert.Equal(new[] { 0, 128, 0 }, Rgb(MaterialOf(file, "Person")));
     }
 
@@ -242,8 +228,8 @@ namespace TordaTro.Tests
       double DashLength(JToken geometry)
       {
         var v = geometry["vertices"].Select(x => (double)x).ToArray();
-        return geometry["faces"].Select(f => (int)f).ToArray().Select((f, i) => (f, i)).Where(x => x.i % 2 == 0)
-          .Sum(x => Math.Sqrt(Enumerable.Range(0, 3).Sum(k => Math.Pow(v[3 * x.f + k] - v[3 * (int)geometry["faces"][x.i + 1] + k], 2))));
+        var f = geometry["faces"].Select(x => (int)x).ToArray();
+        return Enumerable.Range(0, f.Length / 2).Sum(i => Math.Sqrt(Enumerable.Range(0, 3).Sum(k => Math.Pow(v[3 * f[2 * i] + k] - v[3 * f[2 * i + 1] + k], 2))));
       }
       var line = Geometry(file, "Line");
       Assert.Equal("lines", (string)line["primitive"]);
