@@ -55,6 +55,7 @@ namespace RevitHost
       Console.WriteLine("CanOverrideMaterial: " + manager.CanOverrideMaterial);
       Console.WriteLine("CanExportTextures: " + manager.CanExportTextures);
 
+      ShowMaterials(manager, doc);
       Console.WriteLine("OnShutdown: " + app.OnShutdown(controlled));
       return 0;
     }
@@ -73,6 +74,25 @@ namespace RevitHost
       }
       var t = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
       return new Mesh(v, t) { MaterialElementId = material };
+    }
+
+    /// <summary>
+    /// Adds a blue dashed model line, exports the 3D view once and prints the file's material count.
+    /// </summary>
+    private static void ShowMaterials(IProgramInteractionManager manager, Document doc)
+    {
+      var dash = doc.AddElement(new LinePatternElement("Dash", new LinePattern(new[] { new LinePatternSegment(LinePatternSegmentType.Dash, 0.01), new LinePatternSegment(LinePatternSegmentType.Space, 0.01) })));
+      var lines = new Category(BuiltInCategory.OST_Lines, "Lines", CategoryType.Model) { LineColor = new Color(0, 0, 255) };
+      lines.SetLinePatternId(dash.Id, GraphicsStyleType.Projection);
+      var style = doc.AddElement(new GraphicsStyle(lines, GraphicsStyleType.Projection));
+      var line = Line.CreateBound(new XYZ(0, -2, 0), new XYZ(10, -2, 0));
+      line.GraphicsStyleId = style.Id;
+      doc.AddElement(new ModelLine(line) { Name = "Model Line", Category = lines, LineStyle = style });
+      var path = Path.Combine(Path.GetTempPath(), "TordaTro-materials.json");
+      manager.ExportToFile(new PluginResources.dataStructures.ExportOptions(path, repoInterface.Units.Meters, true, PluginResources.Utility.LevelOfDetail.High, new System.Collections.Generic.List<PluginResources.dataStructures.Exportable2DView>()),
+        p => { }, m => { }, (r, e) => Console.WriteLine("ExportToFile (materials): " + (e?.Message ?? path)));
+      Idle();
+      Console.WriteLine("Materials in the file: " + ((Newtonsoft.Json.Linq.JArray)Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(path))["materials"]).Count);
     }
   }
 }
