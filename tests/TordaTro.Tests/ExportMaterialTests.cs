@@ -54,7 +54,7 @@ namespace TordaTro.Tests
     private static string Png(string name, int width, int height)
     {
       var path = Path.Combine(Dir, name);
-      new Bitmap(width, height).Save(path, System.Drawing.Imaging.ImageFormat.Png);
+      using (var bitmap = new Bitmap(width, height)) bitmap.Save(path, System.Drawing.Imaging.ImageFormat.Png);
       return path;
     }
 
