@@ -228,7 +228,8 @@ namespace Autodesk.Revit.DB
 
   public class RevitLinkType : Element
   {
-    public RevitLinkType(string name, Document linkedDocument) : base(name) { LinkedDocument = linkedDocument; }
+    public RevitLinkType(string name, Document linkedDocument) : base(name) { LinkedDocument = linkedDocument; Category = LinksCategory(); }
+    internal static Category LinksCategory() => new Category(BuiltInCategory.OST_RvtLinks, "RVT Links", CategoryType.Model);
     /// <summary>The loaded document, or null when the link is unloaded.</summary>
     public Document LinkedDocument { get; set; }
     public static bool IsLoaded(Document document, ElementId typeId) => (document.GetElement(typeId) as RevitLinkType)?.LinkedDocument != null;
@@ -236,7 +237,7 @@ namespace Autodesk.Revit.DB
 
   public class RevitLinkInstance : Element
   {
-    public RevitLinkInstance(RevitLinkType type, Transform transform) : base(type.Name) { TypeId = type.Id; LinkType = type; Transform = transform; }
+    public RevitLinkInstance(RevitLinkType type, Transform transform) : base(type.Name) { TypeId = type.Id; LinkType = type; Transform = transform; Category = RevitLinkType.LinksCategory(); }
     public RevitLinkType LinkType { get; }
     public Transform Transform { get; }
     public Document GetLinkDocument() => LinkType.LinkedDocument;

@@ -215,7 +215,7 @@ namespace Autodesk.Revit.DB
     public bool Export2DIncludingAnnotationObjects { get; set; }
     public bool IncludeGeometricObjects { get; set; }
 
-    /// <summary>Walks the view's visible elements (links of a 3D view included), calling the context.</summary>
+    /// <summary>Walks the view's visible elements (links of a 3D view included, inside their instance's element), calling the context.</summary>
     public void Export(View view)
     {
       var context2D = context as IExportContext2D;
@@ -238,11 +238,7 @@ namespace Autodesk.Revit.DB
           {
             break;
           }
-          if (elements[i] is RevitLinkInstance link)
-          {
-            ExportLink(link);
-          }
-          else if (context2D != null)
+          if (context2D != null)
           {
             Export2D(context2D, elements[i]);
           }
@@ -276,7 +272,11 @@ namespace Autodesk.Revit.DB
     {
       if (context.OnElementBegin(element.Id) == RenderNodeAction.Proceed)
       {
-        if (element.IsRPC)
+        if (element is RevitLinkInstance link)
+        {
+          ExportLink(link);
+        }
+        else if (element.IsRPC)
         {
           context.OnRPC(new RPCNode());
         }
