@@ -55,6 +55,7 @@ namespace RevitHost
       Console.WriteLine("CanOverrideMaterial: " + manager.CanOverrideMaterial);
       Console.WriteLine("CanExportTextures: " + manager.CanExportTextures);
 
+      ShowExport(manager);
       Console.WriteLine("OnShutdown: " + app.OnShutdown(controlled));
       return 0;
     }
@@ -73,6 +74,24 @@ namespace RevitHost
       }
       var t = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
       return new Mesh(v, t) { MaterialElementId = material };
+    }
+
+    /// <summary>
+    /// Exports the model with its active 3D view to a temporary file and prints what the file holds.
+    /// </summary>
+    private static void ShowExport(IProgramInteractionManager manager)
+    {
+      var path = Path.Combine(Path.GetTempPath(), "TordaTro-export.json");
+      var options = new PluginResources.dataStructures.ExportOptions(path, repoInterface.Units.Meters, false,
+        PluginResources.Utility.LevelOfDetail.High, new System.Collections.Generic.List<PluginResources.dataStructures.Exportable2DView>());
+      var progress = 0f;
+      manager.ExportToFile(options, p => progress = p, m => Console.WriteLine("ExportToFile progress: " + m),
+        (results, error) => Console.WriteLine("ExportToFile: " + (error?.Message ?? "done, progress " + progress)));
+      Idle();
+      var file = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(path));
+      var nodes = (Newtonsoft.Json.Linq.JArray)file["nodes"];
+      Console.WriteLine($"ExportToFile: {path}: {nodes.Count} nodes, {((Newtonsoft.Json.Linq.JArray)file["materials"]).Count} materials, "
+        + $"{System.Linq.Enumerable.Count(nodes, n => n["geometry"].HasValues)} geometries");
     }
   }
 }
