@@ -56,7 +56,8 @@ namespace RevitHost
       Console.WriteLine("CanExportTextures: " + manager.CanExportTextures);
 
       ShowScreenshot(manager);
-      ShowMaterials(manager, doc);
+      AddModelLine(doc);
+      ShowExport(manager);
       Console.WriteLine("OnShutdown: " + app.OnShutdown(controlled));
       return 0;
     }
@@ -92,9 +93,9 @@ namespace RevitHost
     }
 
     /// <summary>
-    /// Adds a blue dashed model line, exports the 3D view once and prints the file's material count.
+    /// Adds a blue dashed model line, which the export shows as a lines mesh with its own material.
     /// </summary>
-    private static void ShowMaterials(IProgramInteractionManager manager, Document doc)
+    private static void AddModelLine(Document doc)
     {
       var dash = doc.AddElement(new LinePatternElement("Dash", new LinePattern(new[] { new LinePatternSegment(LinePatternSegmentType.Dash, 0.01), new LinePatternSegment(LinePatternSegmentType.Space, 0.01) })));
       var lines = new Category(BuiltInCategory.OST_Lines, "Lines", CategoryType.Model) { LineColor = new Color(0, 0, 255) };
@@ -103,11 +104,24 @@ namespace RevitHost
       var line = Line.CreateBound(new XYZ(0, -2, 0), new XYZ(10, -2, 0));
       line.GraphicsStyleId = style.Id;
       doc.AddElement(new ModelLine(line) { Name = "Model Line", Category = lines, LineStyle = style });
-      var path = Path.Combine(Path.GetTempPath(), "TordaTro-materials.json");
-      manager.ExportToFile(new PluginResources.dataStructures.ExportOptions(path, repoInterface.Units.Meters, true, PluginResources.Utility.LevelOfDetail.High, new System.Collections.Generic.List<PluginResources.dataStructures.Exportable2DView>()),
-        p => { }, m => { }, (r, e) => Console.WriteLine("ExportToFile (materials): " + (e?.Message ?? path)));
+    }
+
+    /// <summary>
+    /// Exports the model with its active 3D view to a temporary file and prints what the file holds.
+    /// </summary>
+    private static void ShowExport(IProgramInteractionManager manager)
+    {
+      var path = Path.Combine(Path.GetTempPath(), "TordaTro-export.json");
+      var options = new PluginResources.dataStructures.ExportOptions(path, repoInterface.Units.Meters, false,
+        PluginResources.Utility.LevelOfDetail.High, new System.Collections.Generic.List<PluginResources.dataStructures.Exportable2DView>());
+      var progress = 0f;
+      manager.ExportToFile(options, p => progress = p, m => Console.WriteLine("ExportToFile progress: " + m),
+        (results, error) => Console.WriteLine("ExportToFile: " + (error?.Message ?? "done, progress " + progress)));
       Idle();
-      Console.WriteLine("Materials in the file: " + ((Newtonsoft.Json.Linq.JArray)Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(path))["materials"]).Count);
+      var file = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(path));
+      var nodes = (Newtonsoft.Json.Linq.JArray)file["nodes"];
+      Console.WriteLine($"ExportToFile: {path}: {nodes.Count} nodes, {((Newtonsoft.Json.Linq.JArray)file["materials"]).Count} materials, "
+        + $"{System.Linq.Enumerable.Count(nodes, n => n["geometry"].HasValues)} geometries");
     }
   }
 }
