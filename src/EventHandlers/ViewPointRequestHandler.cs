@@ -61,9 +61,9 @@ namespace TordaTro.eventHandlers
 				var forward = XYZHelper.VectorTo3DRepo(vpInfo.ForwardDirection, doc);
 				var up = XYZHelper.VectorTo3DRepo(vpInfo.UpDirection, doc);
 				var position = XYZHelper.PointTo3DRepo(units, vpInfo.EyePosition, doc);
-				// Right is derived as forward × up after both have already been converted, so it
-				// follows the converted axes.
-				var right = XYZHelper.VectorTo3DRepo(forward.CrossProduct(up), doc);
+				// Right is forward × up of the converted vectors; the axis swap is a rotation, so it
+				// needs no further conversion.
+				var right = forward.CrossProduct(up);
 
 				var projectionModeParam = view3D.get_Parameter(BuiltInParameter.VIEWER_PERSPECTIVE);
 

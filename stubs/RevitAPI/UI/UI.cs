@@ -177,7 +177,7 @@ namespace Autodesk.Revit.UI
     public void RefreshActiveView() => RefreshCount++;
     public IList<UIView> GetOpenUIViews() => openViews[Document].ToList();
     /// <summary>Opens a window for a view of this document.</summary>
-    public void OpenUIView(UIView uiView) => openViews[Document].Add(uiView);
+    public void OpenUIView(UIView uiView) { uiView.View = Document.GetElement(uiView.ViewId) as View; openViews[Document].Add(uiView); }
   }
 
   public class UIView
@@ -192,8 +192,20 @@ namespace Autodesk.Revit.UI
 
     public ElementId ViewId { get; }
     public DB.Rectangle GetWindowRectangle() => window;
+    internal View View { get; set; }
     public IList<XYZ> GetZoomCorners() => new List<XYZ> { zoomMin, zoomMax };
-    public void ZoomAndCenterRectangle(XYZ viewCorner1, XYZ viewCorner2) { zoomMin = viewCorner1; zoomMax = viewCorner2; }
+
+    /// <summary>Centres the rectangle and widens it to the window's aspect; the corners become its lower left and upper right.</summary>
+    public void ZoomAndCenterRectangle(XYZ viewCorner1, XYZ viewCorner2)
+    {
+      if (View == null) { zoomMin = viewCorner1; zoomMax = viewCorner2; return; }
+      XYZ centre = (viewCorner1 + viewCorner2) / 2, diagonal = viewCorner2 - viewCorner1;
+      double w = Math.Abs(diagonal.DotProduct(View.RightDirection)), h = Math.Abs(diagonal.DotProduct(View.UpDirection));
+      double aspect = (double)(window.Right - window.Left) / (window.Bottom - window.Top);
+      if (w < h * aspect) { w = h * aspect; } else { h = w / aspect; }
+      var half = View.RightDirection * (w / 2) + View.UpDirection * (h / 2);
+      zoomMin = centre - half; zoomMax = centre + half;
+    }
   }
 
   public enum TaskDialogResult { None, Ok, Cancel, Yes, No, Close }
@@ -268,13 +280,16 @@ namespace Autodesk.Revit.UI.Selection
       return objectPicks.Dequeue();
     }
 
+    /// <summary>The clicked point, on the active view's work plane when it has one.</summary>
     public XYZ PickPoint(ObjectSnapTypes snapSettings, string statusPrompt)
     {
       if (pointPicks.Count == 0)
       {
         throw new Exceptions.OperationCanceledException("The user aborted the pick operation.");
       }
-      return pointPicks.Dequeue();
+      var point = pointPicks.Dequeue();
+      var plane = document.ActiveView?.SketchPlane?.GetPlane();
+      return plane == null ? point : point - plane.Normal * (point - plane.Origin).DotProduct(plane.Normal);
     }
   }
 }
