@@ -55,6 +55,8 @@ namespace RevitHost
       Console.WriteLine("CanOverrideMaterial: " + manager.CanOverrideMaterial);
       Console.WriteLine("CanExportTextures: " + manager.CanExportTextures);
 
+      ShowViewpoints(manager);
+      ShowPickPoint(manager, wall);
       Console.WriteLine("OnShutdown: " + app.OnShutdown(controlled));
       return 0;
     }
@@ -73,6 +75,49 @@ namespace RevitHost
       }
       var t = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
       return new Mesh(v, t) { MaterialElementId = material };
+    }
+
+    /// <summary>Saves the 3D view's camera, moves to another one with two clipping planes, saves again.</summary>
+    private static void ShowViewpoints(IProgramInteractionManager manager)
+    {
+      var units = manager.GetProjectUnits();
+      string F(System.Collections.Generic.IEnumerable<double> v) => v == null ? "-" : "(" + string.Join(", ", System.Linq.Enumerable.Select(v, d => d.ToString("0.###"))) + ")";
+      void Save(string label)
+      {
+        manager.SaveViewPoint(units, vp => Console.WriteLine(label + ": " + (vp.IsPerspective ? "perspective" : "orthographic") +
+          " position " + F(vp.position) + " view_dir " + F(vp.view_dir) + " up " + F(vp.up) + " right " + F(vp.right) +
+          " orthographicSize " + vp.orthographicSize.ToString("0.###") + " clippingPlanes " +
+          (vp.clippingPlanes == null ? "none" : string.Join(" ", System.Linq.Enumerable.Select(vp.clippingPlanes, c => F(c.normal) + " " + c.distance.ToString("0.###") + " " + c.clipDirection)))));
+        Idle();
+      }
+      Save("SaveViewPoint");
+      var clips = new System.Collections.Generic.List<Clip>
+      {
+        new Clip { normal = new System.Collections.Generic.List<double> { 0, 1, 0 }, distance = -2000, clipDirection = 1 },
+        new Clip { normal = new System.Collections.Generic.List<double> { 1, 0, 0 }, distance = -1000, clipDirection = -1 }
+      };
+      var camera = new repoInterface.dataTypes.customTickets.Camera
+      {
+        type = "perspective",
+        position = new System.Collections.Generic.List<double> { 1500, 1200, 4500 },
+        up = new System.Collections.Generic.List<double> { 0, 1, 0 },
+        forward = new System.Collections.Generic.List<double> { 0, 0, -1 }
+      };
+      manager.MoveViewpoint(new repoInterface.dataTypes.customTickets.View { camera = camera, clippingPlanes = clips }, units);
+      Idle();
+      Save("SaveViewPoint after MoveViewpoint");
+    }
+
+    /// <summary>Queues a click on the wall's front face and one on the wall, then picks a point.</summary>
+    private static void ShowPickPoint(IProgramInteractionManager manager, Element wall)
+    {
+      var face = new PlanarFace(new Mesh(new[] { XYZ.Zero, new XYZ(10, 0, 0), new XYZ(10, 0, 8), new XYZ(0, 0, 8) }, new[] { 0, 1, 2, 0, 2, 3 }), -XYZ.BasisY, XYZ.Zero);
+      uiApp.ActiveUIDocument.Selection.QueueObjectPick(new Reference(wall, face));
+      uiApp.ActiveUIDocument.Selection.QueuePointPick(new XYZ(3, 0.5, 2));
+      manager.PickPoint(manager.GetProjectUnits(), prompt => Console.WriteLine("PickPoint prompt: " + prompt),
+        () => Console.WriteLine("PickPoint: cancelled"),
+        p => Console.WriteLine("PickPoint: (" + string.Join(", ", p.ConvertAll(d => d.ToString("0.###"))) + ")"));
+      Idle();
     }
   }
 }
