@@ -91,18 +91,13 @@ namespace RevitHost
         Idle();
       }
       Save("SaveViewPoint");
+      System.Collections.Generic.List<double> L(params double[] v) => new System.Collections.Generic.List<double>(v);
       var clips = new System.Collections.Generic.List<Clip>
       {
-        new Clip { normal = new System.Collections.Generic.List<double> { 0, 1, 0 }, distance = -2000, clipDirection = 1 },
-        new Clip { normal = new System.Collections.Generic.List<double> { 1, 0, 0 }, distance = -1000, clipDirection = -1 }
+        new Clip { normal = L(0, 1, 0), distance = -2000, clipDirection = 1 },
+        new Clip { normal = L(1, 0, 0), distance = -1000, clipDirection = -1 }
       };
-      var camera = new repoInterface.dataTypes.customTickets.Camera
-      {
-        type = "perspective",
-        position = new System.Collections.Generic.List<double> { 1500, 1200, 4500 },
-        up = new System.Collections.Generic.List<double> { 0, 1, 0 },
-        forward = new System.Collections.Generic.List<double> { 0, 0, -1 }
-      };
+      var camera = new repoInterface.dataTypes.customTickets.Camera { type = "perspective", position = L(1500, 1200, 4500), up = L(0, 1, 0), forward = L(0, 0, -1) };
       manager.MoveViewpoint(new repoInterface.dataTypes.customTickets.View { camera = camera, clippingPlanes = clips }, units);
       Idle();
       Save("SaveViewPoint after MoveViewpoint");
