@@ -215,13 +215,12 @@ namespace TordaTro.Exporter
                 var vertices = segments.GetVertices();
 
                 // Each segment duplicates its shared endpoint, so n points produce 2(n-1)
-                // vertices. The faces index startIndex + i, which does not follow that
-                // 2-per-segment layout.
+                // vertices, and each face joins its own segment's two vertices.
                 for (var i = 0; i < vertices.Count - 1; i++)
                 {
                     geometryLinesMesh.Vertices.Add(new DataStructures.Vertex(vertices[i]));
                     geometryLinesMesh.Vertices.Add(new DataStructures.Vertex(vertices[i + 1]));
-                    geometryLinesMesh.Faces.Add(new DataStructures.Face(startIndex + i, startIndex + i + 1));
+                    geometryLinesMesh.Faces.Add(new DataStructures.Face(startIndex + 2 * i, startIndex + 2 * i + 1));
                 }
             }
         }
