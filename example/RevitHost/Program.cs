@@ -55,6 +55,7 @@ namespace RevitHost
       Console.WriteLine("CanOverrideMaterial: " + manager.CanOverrideMaterial);
       Console.WriteLine("CanExportTextures: " + manager.CanExportTextures);
 
+      Show2DViews(manager, doc, plan);
       Console.WriteLine("OnShutdown: " + app.OnShutdown(controlled));
       return 0;
     }
@@ -73,6 +74,36 @@ namespace RevitHost
       }
       var t = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
       return new Mesh(v, t) { MaterialElementId = material };
+    }
+
+    /// <summary>
+    /// Lists the 2D views, then exports the model with them (the floor plan gets a model line
+    /// crossing its crop box, a detail line and a text note) and prints the file's 2D nodes.
+    /// </summary>
+    private static void Show2DViews(IProgramInteractionManager manager, Document doc, ViewPlan plan)
+    {
+      var annotation = new Category(BuiltInCategory.OST_GenericAnnotation, "Generic Annotations", CategoryType.Annotation);
+      plan.CropBox = new BoundingBoxXYZ { Min = new XYZ(-1, -1, -1), Max = new XYZ(12, 3, 1) };
+      doc.AddElement(new ModelLine(Line.CreateBound(new XYZ(-5, 2, 0), new XYZ(10, 2, 0))) { Category = new Category(BuiltInCategory.OST_Lines, "Lines", CategoryType.Model), LevelId = plan.GenLevel.Id });
+      doc.AddElement(new DetailCurve(Line.CreateBound(new XYZ(0, -0.5, 0), new XYZ(10, -0.5, 0))) { Category = annotation, OwnerViewId = plan.Id });
+      doc.AddElement(new TextNote("Hall", new XYZ(1, 2.5, 0), XYZ.BasisX, XYZ.BasisY, 0.01, 1) { Category = annotation, OwnerViewId = plan.Id });
+      var views = manager.GetExportable2DViews();
+      views.ForEach(v => Console.WriteLine($"GetExportable2DViews: {v.Id} {v.Name} ({v.ViewTypeName})"));
+      var path = Path.Combine(Path.GetTempPath(), "Sample2D.json");
+      manager.ExportToFile(new PluginResources.dataStructures.ExportOptions(path, repoInterface.Units.Meters, false, PluginResources.Utility.LevelOfDetail.High, views),
+        p => { }, m => { }, (r, e) => Console.WriteLine("ExportToFile: " + (e?.Message ?? "wrote " + path)));
+      Idle();
+      var nodes = (Newtonsoft.Json.Linq.JArray)Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(path))["nodes"];
+      string PathOf(int i) => i < 0 ? "" : PathOf((int)nodes[i]["parent"]) + "/" + nodes[i]["name"];
+      for (var i = 0; i < nodes.Count; i++)
+      {
+        var g = nodes[i]["geometry"];
+        var v = g.HasValues ? (Newtonsoft.Json.Linq.JArray)g["vertices"] : null;
+        if (PathOf(i).Contains("/2D Views"))
+        {
+          Console.WriteLine("  " + PathOf(i) + (v == null ? "" : $": {g["primitive"]}, {v.Count / 3} vertices, {((Newtonsoft.Json.Linq.JArray)g["faces"]).Count} indices, first vertex ({v[0]}, {v[1]}, {v[2]})"));
+        }
+      }
     }
   }
 }
