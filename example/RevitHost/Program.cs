@@ -55,6 +55,7 @@ namespace RevitHost
       Console.WriteLine("CanOverrideMaterial: " + manager.CanOverrideMaterial);
       Console.WriteLine("CanExportTextures: " + manager.CanExportTextures);
 
+      ShowPins(manager);
       Console.WriteLine("OnShutdown: " + app.OnShutdown(controlled));
       return 0;
     }
@@ -73,6 +74,34 @@ namespace RevitHost
       }
       var t = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
       return new Mesh(v, t) { MaterialElementId = material };
+    }
+
+    /// <summary>
+    /// Adds two pins of different colours (position in metres, y up), selects one, removes all,
+    /// printing each pin's Revit position (feet) and override colour as read from the model.
+    /// </summary>
+    private static void ShowPins(IProgramInteractionManager manager)
+    {
+      var doc = uiApp.ActiveUIDocument.Document;
+      var pins = new System.Collections.Generic.List<repoInterface.dataTypes.customTickets.AddPinRequest>
+      {
+        new repoInterface.dataTypes.customTickets.AddPinRequest { pinName = "red", position = new System.Collections.Generic.List<double> { 1, 2, 3 }, color = System.Windows.Media.Color.FromRgb(255, 0, 0),
+          OnElementSelected = () => Console.WriteLine("Selected: red"), OnElementUnselected = () => Console.WriteLine("Unselected: red") },
+        new repoInterface.dataTypes.customTickets.AddPinRequest { pinName = "blue", position = new System.Collections.Generic.List<double> { 1, 2, 3 }, color = System.Windows.Media.Color.FromRgb(0, 0, 255) }
+      };
+      manager.AddPins(pins, repoInterface.Units.Meters, () => Console.WriteLine("AddPins: complete"));
+      Idle();
+      foreach (var pin in System.Linq.Enumerable.OfType<FamilyInstance>(new FilteredElementCollector(doc)))
+      {
+        var c = doc.ActiveView.GetElementOverrides(pin.Id).SurfaceForegroundPatternColor;
+        Console.WriteLine($"Pin {pin.Id}: at ({pin.Point.X:F4}, {pin.Point.Y:F4}, {pin.Point.Z:F4}) ft, colour ({c.Red}, {c.Green}, {c.Blue})");
+      }
+      manager.SelectPin("red");
+      Idle();
+      Console.WriteLine("Revit selection: " + string.Join(", ", uiApp.ActiveUIDocument.Selection.GetElementIds()));
+      manager.RemoveAllPins(() => Console.WriteLine("RemoveAllPins: complete"));
+      Idle();
+      Console.WriteLine("Pins left: " + System.Linq.Enumerable.Count(System.Linq.Enumerable.OfType<FamilyInstance>(new FilteredElementCollector(doc))));
     }
   }
 }
