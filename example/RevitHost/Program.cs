@@ -61,6 +61,7 @@ namespace RevitHost
       ShowViewpoints(manager);
       ShowPickPoint(manager, wall);
       Show2DViews(manager, doc, plan);
+      ShowPins(manager);
       Console.WriteLine("OnShutdown: " + app.OnShutdown(controlled));
       return 0;
     }
@@ -191,6 +192,34 @@ namespace RevitHost
           Console.WriteLine("  " + PathOf(i) + (v == null ? "" : $": {g["primitive"]}, {v.Count / 3} vertices, {((Newtonsoft.Json.Linq.JArray)g["faces"]).Count} indices, first vertex ({v[0]}, {v[1]}, {v[2]})"));
         }
       }
+    }
+
+    /// <summary>
+    /// Adds two pins of different colours (position in metres, y up), selects one, removes all,
+    /// printing each pin's Revit position (feet) and override colour as read from the model.
+    /// </summary>
+    private static void ShowPins(IProgramInteractionManager manager)
+    {
+      var doc = uiApp.ActiveUIDocument.Document;
+      var pins = new System.Collections.Generic.List<repoInterface.dataTypes.customTickets.AddPinRequest>
+      {
+        new repoInterface.dataTypes.customTickets.AddPinRequest { pinName = "red", position = new System.Collections.Generic.List<double> { 1, 2, 3 }, color = System.Windows.Media.Color.FromRgb(255, 0, 0),
+          OnElementSelected = () => Console.WriteLine("Selected: red"), OnElementUnselected = () => Console.WriteLine("Unselected: red") },
+        new repoInterface.dataTypes.customTickets.AddPinRequest { pinName = "blue", position = new System.Collections.Generic.List<double> { 1, 2, 3 }, color = System.Windows.Media.Color.FromRgb(0, 0, 255) }
+      };
+      manager.AddPins(pins, repoInterface.Units.Meters, () => Console.WriteLine("AddPins: complete"));
+      Idle();
+      foreach (var pin in System.Linq.Enumerable.OfType<FamilyInstance>(new FilteredElementCollector(doc)))
+      {
+        var c = doc.ActiveView.GetElementOverrides(pin.Id).SurfaceForegroundPatternColor;
+        Console.WriteLine($"Pin {pin.Id}: at ({pin.Point.X:F4}, {pin.Point.Y:F4}, {pin.Point.Z:F4}) ft, colour ({c.Red}, {c.Green}, {c.Blue})");
+      }
+      manager.SelectPin("red");
+      Idle();
+      Console.WriteLine("Revit selection: " + string.Join(", ", uiApp.ActiveUIDocument.Selection.GetElementIds()));
+      manager.RemoveAllPins(() => Console.WriteLine("RemoveAllPins: complete"));
+      Idle();
+      Console.WriteLine("Pins left: " + System.Linq.Enumerable.Count(System.Linq.Enumerable.OfType<FamilyInstance>(new FilteredElementCollector(doc))));
     }
   }
 }
