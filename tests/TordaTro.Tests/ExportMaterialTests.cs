@@ -41,10 +41,11 @@ namespace TordaTro.Tests
     /// <summary>The diffuse colour as 0..255 channels.</summary>
     private static int[] Rgb(JToken material) => material["diffuse"].Take(3).Select(c => (int)Math.Round((float)c * 255)).ToArray();
 
-    private static Mesh Box(ElementId material, Color color = null)
+    private static Mesh Box(ElementId material, Color color = null, double transparency = 0)
     {
       var box = Host.Box(XYZ.Zero, new XYZ(1, 1, 1), material);
       box.Color = color ?? box.Color;
+      box.Transparency = transparency;
       return box;
     }
 
@@ -74,8 +75,8 @@ namespace TordaTro.Tests
       host.Material.Transparency = 30;
       host.Material.Smoothness = 64;
       Add(host, "Wall 2", Box(host.Material.Id));
-      Add(host, "Not a material", Box(host.Level.Id, new Color(10, 20, 30)));
-      Add(host, "No material", Box(ElementId.InvalidElementId, new Color(10, 20, 30)));
+      Add(host, "Not a material", Box(host.Level.Id, new Color(10, 20, 30), 0.4));
+      Add(host, "No material", Box(ElementId.InvalidElementId, new Color(10, 20, 30), 0.4));
       Add(host, "Invalid 1", Box(host.Plan.Id, Color.InvalidColorValue));
       Add(host, "Invalid 2", Box(ElementId.InvalidElementId, Color.InvalidColorValue));
       var error = Console.Error;
@@ -87,6 +88,7 @@ namespace TordaTro.Tests
       Assert.Equal(new[] { 200, 100, 50, 10, 20, 30, 128, 128, 128 }, file["materials"].SelectMany(Rgb));
       Assert.Equal(new[] { 0, 0, 1, 1, 2, 2 }, new[] { "Wall 1", "Wall 2", "Not a material", "No material", "Invalid 1", "Invalid 2" }.Select(n => (int)Geometry(file, n)["material"]));
       Assert.Equal(new[] { 0.3, 0.5 }, new[] { "transparency", "shininess" }.Select(k => Math.Round((double)file["materials"][0][k], 3)));
+      Assert.Equal(0.4, (double)file["materials"][1]["transparency"], 3);
       Assert.Single(log.ToString().Split('\n'), l => l.Contains("Failed to export some materials"));
     }
 

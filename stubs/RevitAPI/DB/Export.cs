@@ -146,7 +146,7 @@ namespace Autodesk.Revit.DB
       MaterialId = mesh.MaterialElementId;
       var material = document.GetElement(MaterialId) as Material;
       Color = material?.Color ?? mesh.Color;
-      Transparency = (material?.Transparency ?? 0) / 100.0;
+      Transparency = material != null ? material.Transparency / 100.0 : mesh.Transparency;
       Smoothness = material?.Smoothness ?? 50;
       appearanceOverride = mesh.AppearanceOverride;
     }

@@ -230,6 +230,8 @@ namespace Autodesk.Revit.DB
     public IList<UV> UVs { get; set; }
     /// <summary>The colour the exporter reports when MaterialElementId is not a Material.</summary>
     public Color Color { get; set; } = new Color(127, 127, 127);
+    /// <summary>The transparency (0 to 1) the exporter reports when MaterialElementId is not a Material.</summary>
+    public double Transparency { get; set; }
     /// <summary>An appearance override (decals) that the exporter's MaterialNode carries.</summary>
     public Visual.Asset AppearanceOverride { get; set; }
 
@@ -243,6 +245,7 @@ namespace Autodesk.Revit.DB
       Normals = Normals?.Select(n => t.OfVector(n).Normalize()).ToList(),
       UVs = UVs,
       Color = Color,
+      Transparency = Transparency,
       AppearanceOverride = AppearanceOverride,
       Visibility = Visibility,
       GraphicsStyleId = GraphicsStyleId

@@ -154,7 +154,7 @@ namespace TordaTro.Exporter.Collectors.MaterialCollectors
         {
             return GetMaterialIndex(new MaterialWrapper(
                     GetValidColor(materialNode.Color), 
-                    (int)materialNode.Transparency, 
+                    (int)(materialNode.Transparency * 100), 
                     materialNode.Smoothness,
                     -1, 
                     -1),
@@ -171,7 +171,7 @@ namespace TordaTro.Exporter.Collectors.MaterialCollectors
             {
                 materialWrapper = new MaterialWrapper(
                     GetValidColor(materialNode.Color), 
-                    (int)materialNode.Transparency,
+                    (int)(materialNode.Transparency * 100),
                     materialNode.Smoothness, 
                     -1, 
                     -1);
