@@ -99,14 +99,7 @@ namespace TordaTro.Tests
     private static JArray Export(Host host, List<Exportable2DView> views)
     {
       var path = Path.GetTempFileName();
-      var done = false;
-      host.Manager.ExportToFile(new ExportOptions(path, Units.Feet, false, Utility.LevelOfDetail.High, views), p => { }, m => { }, (r, e) =>
-      {
-        Assert.Null(e);
-        done = true;
-      });
-      host.Idle();
-      Assert.True(done);
+      Assert.Null(host.Export(path, Units.Feet, views: views));
       var nodes = (JArray)JObject.Parse(File.ReadAllText(path))["nodes"];
       File.Delete(path);
       return nodes;

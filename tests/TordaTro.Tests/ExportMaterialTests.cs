@@ -22,10 +22,7 @@ namespace TordaTro.Tests
     private static JObject Export(Host host, bool textures = false)
     {
       var path = Path.Combine(Dir, Guid.NewGuid() + ".json");
-      Exception error = null;
-      host.Manager.ExportToFile(new ExportOptions(path, Units.Meters, textures, Utility.LevelOfDetail.High, new List<Exportable2DView>()), p => { }, m => { }, (r, e) => error = e);
-      host.Idle();
-      Assert.Null(error);
+      Assert.Null(host.Export(path, Units.Meters, textures));
       return JObject.Parse(File.ReadAllText(path));
     }
 

@@ -21,10 +21,7 @@ namespace TordaTro.Tests
     private static Exception Export(Host host, Action<float> progress, Action<string> message = null, Utility.LevelOfDetail lod = Utility.LevelOfDetail.High, List<Exportable2DView> views = null)
     {
       File.Delete(Path);
-      Exception error = new Exception("no callback");
-      host.Manager.ExportToFile(new ExportOptions(Path, Units.Meters, false, lod, views ?? new List<Exportable2DView>()), progress, message ?? (m => { }), (r, e) => error = e);
-      host.Idle();
-      return error;
+      return host.Export(Path, Units.Meters, lod: lod, views: views, progress: progress, message: message);
     }
 
     private static JToken[] Nodes() => JObject.Parse(File.ReadAllText(Path))["nodes"].ToArray();

@@ -1,9 +1,13 @@
+using System;
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using PluginResources;
+using PluginResources.dataStructures;
 using repoInterface;
 using Xunit;
 using Application = Autodesk.Revit.ApplicationServices.Application;
+using Units = repoInterface.Units;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -81,6 +85,20 @@ namespace TordaTro.Tests
     }
 
     internal int Idle() => this.UIApp.Idle();
+
+    /// <summary>
+    /// Exports through the panel's interface, runs the idle loop and gives the error the callback
+    /// got, or an error saying that no callback came.
+    /// </summary>
+    internal Exception Export(string path, Units units, bool textures = false, Utility.LevelOfDetail lod = Utility.LevelOfDetail.High,
+      List<Exportable2DView> views = null, Action<float> progress = null, Action<string> message = null)
+    {
+      Exception error = new Exception("no callback");
+      this.Manager.ExportToFile(new ExportOptions(path, units, textures, lod, views ?? new List<Exportable2DView>()),
+        progress ?? (p => { }), message ?? (m => { }), (r, e) => error = e);
+      this.Idle();
+      return error;
+    }
 
     /// <summary>
     /// A box mesh of 12 triangles from min to max.
