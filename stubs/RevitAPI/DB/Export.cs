@@ -282,41 +282,52 @@ namespace Autodesk.Revit.DB
         }
         else
         {
-          ExportGeometry(doc, element.Geometry);
+          Walk(element.Geometry, o => ExportGeometry(doc, o));
         }
       }
       context.OnElementEnd(element.Id);
     }
 
-    private void ExportGeometry(Document doc, IEnumerable<GeometryObject> geometry)
+    /// <summary>Descends through instances and nested geometry, handing every other object to leaf.</summary>
+    private void Walk(IEnumerable<GeometryObject> geometry, System.Action<GeometryObject> leaf)
     {
       foreach (var o in geometry)
       {
-        switch (o)
+        if (o is GeometryInstance gi)
         {
-          case GeometryInstance gi:
-            var node = new InstanceNode(gi.Transform);
-            if (context.OnInstanceBegin(node) == RenderNodeAction.Proceed)
-            {
-              ExportGeometry(doc, gi.SymbolGeometry);
-            }
-            context.OnInstanceEnd(node);
-            break;
-          case GeometryElement ge:
-            ExportGeometry(doc, ge);
-            break;
-          case Face f:
-            var faceNode = new FaceNode(f);
-            if (context.OnFaceBegin(faceNode) == RenderNodeAction.Proceed)
-            {
-              ExportMesh(doc, f.Triangulate());
-            }
-            context.OnFaceEnd(faceNode);
-            break;
-          case Mesh m:
-            ExportMesh(doc, m);
-            break;
+          var node = new InstanceNode(gi.Transform);
+          if (context.OnInstanceBegin(node) == RenderNodeAction.Proceed)
+          {
+            Walk(gi.SymbolGeometry, leaf);
+          }
+          context.OnInstanceEnd(node);
         }
+        else if (o is GeometryElement ge)
+        {
+          Walk(ge, leaf);
+        }
+        else
+        {
+          leaf(o);
+        }
+      }
+    }
+
+    private void ExportGeometry(Document doc, GeometryObject o)
+    {
+      switch (o)
+      {
+        case Face f:
+          var faceNode = new FaceNode(f);
+          if (context.OnFaceBegin(faceNode) == RenderNodeAction.Proceed)
+          {
+            ExportMesh(doc, f.Triangulate());
+          }
+          context.OnFaceEnd(faceNode);
+          break;
+        case Mesh m:
+          ExportMesh(doc, m);
+          break;
       }
     }
 
@@ -340,48 +351,34 @@ namespace Autodesk.Revit.DB
         }
         if (element.Geometry != null)
         {
-          Export2DGeometry(context2D, element.Geometry);
+          Walk(element.Geometry, o => Export2DGeometry(context2D, o));
         }
       }
       context2D.OnElementEnd2D(node);
     }
 
-    private void Export2DGeometry(IExportContext2D context2D, IEnumerable<GeometryObject> geometry)
+    private void Export2DGeometry(IExportContext2D context2D, GeometryObject o)
     {
-      foreach (var o in geometry)
+      switch (o)
       {
-        switch (o)
-        {
-          case GeometryInstance gi:
-            var node = new InstanceNode(gi.Transform);
-            if (context2D.OnInstanceBegin(node) == RenderNodeAction.Proceed)
+        case Curve c:
+          if (context2D.OnCurve(new CurveNode(c, LinePatternOf(c))) == RenderNodeAction.Proceed)
+          {
+            if (c is Line)
             {
-              Export2DGeometry(context2D, gi.SymbolGeometry);
+              context2D.OnLineSegment(new LineSegment(c.GetEndPoint(0), c.GetEndPoint(1)));
             }
-            context2D.OnInstanceEnd(node);
-            break;
-          case GeometryElement ge:
-            Export2DGeometry(context2D, ge);
-            break;
-          case Curve c:
-            if (context2D.OnCurve(new CurveNode(c, LinePatternOf(c))) == RenderNodeAction.Proceed)
+            else
             {
-              if (c is Line)
-              {
-                context2D.OnLineSegment(new LineSegment(c.GetEndPoint(0), c.GetEndPoint(1)));
-              }
-              else
-              {
-                context2D.OnPolylineSegments(new PolylineSegments(c.Tessellate()));
-              }
+              context2D.OnPolylineSegments(new PolylineSegments(c.Tessellate()));
             }
-            break;
-          case Face f:
-            var faceNode = new FaceNode(f);
-            context2D.OnFaceBegin(faceNode);
-            context2D.OnFaceEnd(faceNode);
-            break;
-        }
+          }
+          break;
+        case Face f:
+          var faceNode = new FaceNode(f);
+          context2D.OnFaceBegin(faceNode);
+          context2D.OnFaceEnd(faceNode);
+          break;
       }
     }
 
