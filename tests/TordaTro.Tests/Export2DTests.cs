@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -100,7 +101,8 @@ namespace TordaTro.Tests
     private static JArray Export(Host host, List<Exportable2DView> views)
     {
       var path = Path.GetTempFileName();
-      Assert.Null(host.Export(path, Units.Feet, views: views));
+      // Collections during the export: the text font must outlive them.
+      Assert.Null(host.Export(path, Units.Feet, views: views, progress: p => { GC.Collect(); GC.WaitForPendingFinalizers(); }));
       var nodes = (JArray)JObject.Parse(File.ReadAllText(path))["nodes"];
       File.Delete(path);
       return nodes;

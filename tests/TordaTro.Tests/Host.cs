@@ -93,10 +93,6 @@ namespace TordaTro.Tests
     internal Exception Export(string path, Units units, bool textures = false, Utility.LevelOfDetail lod = Utility.LevelOfDetail.High,
       List<Exportable2DView> views = null, Action<float> progress = null, Action<string> message = null)
     {
-      GC.Collect();
-      GC.WaitForPendingFinalizers();
-      GC.Collect();
-      GC.WaitForPendingFinalizers();
       Exception error = new Exception("no callback");
       this.Manager.ExportToFile(new ExportOptions(path, units, textures, lod, views ?? new List<Exportable2DView>()),
         progress ?? (p => { }), message ?? (m => { }), (r, e) => error = e);

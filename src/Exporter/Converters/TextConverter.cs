@@ -30,6 +30,7 @@ namespace TordaTro.Exporter.Converters
         /// </summary>
         private const float internalScale = 40f;
         private FontFamily centerLineTextFontFamily;
+        private PrivateFontCollection centerLineTextFonts;
 
         public TextConverter()
         {
@@ -220,7 +221,8 @@ namespace TordaTro.Exporter.Converters
 
         private void SetCenterLineTextFont()
         {
-            PrivateFontCollection fonts = new PrivateFontCollection();
+            // The family is valid only while its collection lives, so the collection is kept.
+            PrivateFontCollection fonts = centerLineTextFonts = new PrivateFontCollection();
             string ttfPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) +
                              "\\resources\\fonts\\1CamBam_Stick_3.ttf";
             fonts.AddFontFile(ttfPath);
