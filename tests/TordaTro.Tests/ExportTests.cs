@@ -18,10 +18,10 @@ namespace TordaTro.Tests
   {
     private static readonly string Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "tordatro-export-test.json");
 
-    private static Exception Export(Host host, Action<float> progress, Action<string> message = null, Utility.LevelOfDetail lod = Utility.LevelOfDetail.High, List<Exportable2DView> views = null)
+    private static Exception Export(Host host, Action<float> progress, Action<string> message = null, Utility.LevelOfDetail lod = Utility.LevelOfDetail.High)
     {
       File.Delete(Path);
-      return host.Export(Path, Units.Meters, lod: lod, views: views, progress: progress, message: message);
+      return host.Export(Path, Units.Meters, lod: lod, progress: progress, message: message);
     }
 
     private static JToken[] Nodes() => JObject.Parse(File.ReadAllText(Path))["nodes"].ToArray();

@@ -24,13 +24,11 @@ namespace Autodesk.Revit.DB
     {
       Application = application;
       PathName = pathName;
-      Title = Path.GetFileNameWithoutExtension(pathName);
       Create = new Creation.Document(this);
     }
 
     public ApplicationServices.Application Application { get; }
     public string PathName { get; }
-    public string Title { get; }
     public bool IsValidObject { get; private set; } = true;
     public void Close() => IsValidObject = false;
     public View ActiveView { get; set; }
@@ -230,11 +228,4 @@ namespace Autodesk.Revit.Exceptions
 namespace Autodesk.Revit.Attributes
 {
   public enum TransactionMode { Manual, ReadOnly }
-
-  [AttributeUsage(AttributeTargets.Class)]
-  public class TransactionAttribute : Attribute
-  {
-    public TransactionAttribute(TransactionMode mode) { Mode = mode; }
-    public TransactionMode Mode { get; }
-  }
 }

@@ -29,7 +29,6 @@ namespace Autodesk.Revit.DB
     public XYZ Add(XYZ o) => this + o;
     public XYZ Subtract(XYZ o) => this - o;
     public XYZ Multiply(double d) => this * d;
-    public XYZ Negate() => this * -1;
     public double AngleTo(XYZ o)
     {
       var c = DotProduct(o) / (GetLength() * o.GetLength());
@@ -73,11 +72,6 @@ namespace Autodesk.Revit.DB
       var k = axis.Normalize();
       XYZ Rot(XYZ v) => v * Math.Cos(angle) + k.CrossProduct(v) * Math.Sin(angle) + k * (k.DotProduct(v) * (1 - Math.Cos(angle)));
       return new Transform { BasisX = Rot(XYZ.BasisX), BasisY = Rot(XYZ.BasisY), BasisZ = Rot(XYZ.BasisZ), Origin = XYZ.Zero };
-    }
-
-    public static Transform CreateRotationAtPoint(XYZ axis, double angle, XYZ origin)
-    {
-      return CreateTranslation(origin) * CreateRotation(axis, angle) * CreateTranslation(-origin);
     }
 
     public XYZ BasisX { get; set; }
@@ -271,7 +265,7 @@ namespace Autodesk.Revit.DB
 
   public abstract class Curve : GeometryObject
   {
-    public bool IsBound { get; protected set; } = true;
+    public bool IsBound => true;
     public abstract XYZ GetEndPoint(int index);
     public abstract IList<XYZ> Tessellate();
     internal abstract Curve CreateTransformed(Transform t);
@@ -281,14 +275,12 @@ namespace Autodesk.Revit.DB
   public class Line : Curve
   {
     private readonly XYZ start, end;
-    private Line(XYZ start, XYZ end, bool bound) { this.start = start; this.end = end; IsBound = bound; }
-    public static Line CreateBound(XYZ start, XYZ end) => new Line(start, end, true);
-    public static Line CreateUnbound(XYZ origin, XYZ direction) => new Line(origin, origin + direction, false);
+    private Line(XYZ start, XYZ end) { this.start = start; this.end = end; }
+    public static Line CreateBound(XYZ start, XYZ end) => new Line(start, end);
     public XYZ Origin => start;
-    public XYZ Direction => (end - start).Normalize();
     public override XYZ GetEndPoint(int index) => index == 0 ? start : end;
     public override IList<XYZ> Tessellate() => new List<XYZ> { start, end };
-    internal override Curve CreateTransformed(Transform t) => new Line(t.OfPoint(start), t.OfPoint(end), IsBound) { GraphicsStyleId = GraphicsStyleId };
+    internal override Curve CreateTransformed(Transform t) => new Line(t.OfPoint(start), t.OfPoint(end)) { GraphicsStyleId = GraphicsStyleId };
   }
 
   /// <summary>A circular arc from the start angle to the end angle, counterclockwise in the x/y axes.</summary>

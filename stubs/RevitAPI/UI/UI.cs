@@ -36,8 +36,6 @@ namespace Autodesk.Revit.UI
 
     public static ExternalEvent Create(IExternalEventHandler handler) => new ExternalEvent(handler);
 
-    public bool IsPending => isPending;
-
     public ExternalEventRequest Raise()
     {
       lock (pending)
@@ -101,10 +99,9 @@ namespace Autodesk.Revit.UI
     /// <summary>Makes the view the active one, as a user clicking its window does, and raises ViewActivated.</summary>
     public void ActivateView(View view)
     {
-      var previous = ActiveUIDocument?.Document.ActiveView;
       view.Document.ActiveView = view;
       ActiveUIDocument = GetUIDocument(view.Document);
-      ViewActivated?.Invoke(this, new ViewActivatedEventArgs(view.Document, view, previous));
+      ViewActivated?.Invoke(this, new ViewActivatedEventArgs(view.Document));
     }
 
     /// <summary>Revit's idle loop: runs raised external events until none is pending; returns how many ran.</summary>
@@ -171,10 +168,8 @@ namespace Autodesk.Revit.UI
     public View ActiveView => Document.ActiveView;
     public View ActiveGraphicalView => Document.ActiveView;
     public Selection.Selection Selection => selections[Document];
-    /// <summary>How often the active view was redrawn.</summary>
-    public int RefreshCount { get; private set; }
-
-    public void RefreshActiveView() => RefreshCount++;
+    /// <summary>There is no window to redraw here.</summary>
+    public void RefreshActiveView() { }
     public IList<UIView> GetOpenUIViews() => openViews[Document].ToList();
     /// <summary>Opens a window for a view of this document.</summary>
     public void OpenUIView(UIView uiView) { uiView.View = Document.GetElement(uiView.ViewId) as View; openViews[Document].Add(uiView); }
@@ -225,10 +220,8 @@ namespace Autodesk.Revit.UI.Events
 {
   public class ViewActivatedEventArgs : EventArgs
   {
-    internal ViewActivatedEventArgs(DB.Document document, View current, View previous) { Document = document; CurrentActiveView = current; PreviousActiveView = previous; }
+    internal ViewActivatedEventArgs(DB.Document document) { Document = document; }
     public DB.Document Document { get; }
-    public View CurrentActiveView { get; }
-    public View PreviousActiveView { get; }
   }
 
   public class SelectionChangedEventArgs : EventArgs
