@@ -42,7 +42,7 @@ namespace TordaTro.EventHandlers
 		public void Execute(UIApplication app)
 		{
 			UIDocument uidoc = app.ActiveUIDocument;
-			Transaction t = new Transaction(uidoc.Document);
+			using Transaction t = new Transaction(uidoc.Document);
 			t.Start("Add pin");
 			if (pins?.Count > 0 && pinSymbol != null)
 			{
@@ -61,11 +61,14 @@ namespace TordaTro.EventHandlers
 					pinInstances.Add(pinInstance);
                 }
 				
-				// The commit and callback happen only when there are pins and a symbol; otherwise
-				// the started transaction is never committed and the callback is not invoked.
 				t.Commit();
 				uidoc.RefreshActiveView();
 				callback(pinInstances);
+			}
+			else
+			{
+				// Nothing to place: the transaction is rolled back when disposed, and no pin is made.
+				callback(new List<FamilyInstance>());
 			}
 		}
 		public string GetName()

@@ -41,12 +41,16 @@ namespace TordaTro.EventHandlers
 
 		internal void AddTask(Action task)
 		{
-			tasks.Enqueue(task);
 			// Raises only when the queue goes from empty to one task; later tasks ride on the
-			// pending raise and are picked up by the same drain.
-			if (tasks.Count == 1)
+			// pending raise and are picked up by the same drain. The lock keeps two callers from
+			// both enqueuing before either counts.
+			lock (tasks)
 			{
-				Raise();
+				tasks.Enqueue(task);
+				if (tasks.Count == 1)
+				{
+					Raise();
+				}
 			}
 		}
 

@@ -20,6 +20,7 @@ namespace TordaTro.eventHandlers
 		private readonly Action<string> instructionUpdate;
 		private readonly Action onCancelled;
 		private readonly Units units;
+		private bool workPlaneSet;
 #pragma warning disable
 		internal ExternalEvent extEvent;
 #pragma warning restore
@@ -61,6 +62,7 @@ namespace TordaTro.eventHandlers
 						SketchPlane tempSketchPlane = SketchPlane.Create(document, geomPlane);
 						uIDocument.ActiveView.SketchPlane = tempSketchPlane;
 						uIDocument.ActiveView.ShowActiveWorkPlane();
+						workPlaneSet = true;
 
 						transaction.Commit();
 						uIDocument.RefreshActiveView();
@@ -74,7 +76,10 @@ namespace TordaTro.eventHandlers
 			{
 				// Rolls back only if the transaction was started; the rethrow lets Execute report
 				// the cancellation.
-				transaction.RollBack();
+				if (transaction.GetStatus() == TransactionStatus.Started)
+				{
+					transaction.RollBack();
+				}
 				throw e;
 			}
 			return null;
@@ -132,8 +137,8 @@ namespace TordaTro.eventHandlers
 				onCancelled();
 			}
 			// Restores the plane even after a cancelled pick, so the temporary plane does not stay
-			// active.
-			if (prevPlane != null)
+			// active; a view that had no plane gets none back.
+			if (workPlaneSet)
 			{
 				SetWorkplane(uIDocument, prevPlane);
 			}

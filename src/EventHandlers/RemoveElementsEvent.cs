@@ -34,13 +34,17 @@ namespace TordaTro.EventHandlers
 		public void Execute(UIApplication app)
 		{
 			UIDocument uidoc = app.ActiveUIDocument;
-			Transaction t = new Transaction(uidoc.Document);
+			using Transaction t = new Transaction(uidoc.Document);
 			t.Start("Remove Elements");
 			if (elements?.Count > 0)
 			{
 				foreach (ElementId pin in elements)
 				{
-					uidoc.Document.Delete(pin);
+					// An element the user already deleted is gone, so there is nothing to remove.
+					if (uidoc.Document.GetElement(pin) != null)
+					{
+						uidoc.Document.Delete(pin);
+					}
 				}
 			}
 			// The refresh runs before the commit, so the view may not yet show the deletions.

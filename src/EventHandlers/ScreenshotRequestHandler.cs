@@ -64,8 +64,8 @@ namespace TordaTro.EventHandlers
 					Autodesk.Revit.DB.Rectangle windowRect = currentView.GetWindowRectangle();
 					int height = windowRect.Bottom - windowRect.Top;
 					int width = windowRect.Right - windowRect.Left;
-					Bitmap bmp = new Bitmap(width, height, PixelFormat.Format32bppArgb);
-					System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(bmp as System.Drawing.Image);
+					using Bitmap bmp = new Bitmap(width, height, PixelFormat.Format32bppArgb);
+					using System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(bmp as System.Drawing.Image);
 					// Copies whatever is on screen at that rectangle, so anything covering the
 					// view window is captured too.
 					graphics.CopyFromScreen(windowRect.Left, windowRect.Top, 0, 0, new System.Drawing.Size(width, height), CopyPixelOperation.SourceCopy);
@@ -76,7 +76,10 @@ namespace TordaTro.EventHandlers
 				catch (Exception e)
 				{
 					Utility.ShowError("Failed to generate screenshot: " + e.Message);
-					t.RollBack();
+					if (t.GetStatus() == TransactionStatus.Started)
+					{
+						t.RollBack();
+					}
 					callBack(null);
 				}
 

@@ -59,7 +59,7 @@ namespace TordaTro.dataStructures
       set
       {
         // New project
-        if (this._currentDoc is null || !this._currentDoc.IsValidObject || this._currentDoc?.PathName != value?.PathName)
+        if (this._currentDoc is null || !this._currentDoc.IsValidObject || !this._currentDoc.Equals(value))
         {
           this._currentDoc = value;
 
@@ -91,7 +91,7 @@ namespace TordaTro.dataStructures
     /// </summary>
     private void UpdatePinColorsOnViewChange()
     {
-      var t = new Transaction(this.CurrentDoc);
+      using var t = new Transaction(this.CurrentDoc);
       t.Start("Update pin colors");
       // For some reason, have to keep changing OGS overrides
       foreach (var pin_kvp in this.pinByName)
@@ -112,7 +112,6 @@ namespace TordaTro.dataStructures
     {
       const string pinName = "Ticket_Pin";
       var allFamilies = new FilteredElementCollector(this.CurrentDoc).OfClass(typeof(Family));
-      // If the family already exists, pinSymbol is not set here and keeps its earlier value.
       var family = allFamilies.FirstOrDefault(e => e.Name.Equals(pinName)) as Family;
       if (family is null)
       {
@@ -146,6 +145,11 @@ namespace TordaTro.dataStructures
             this.pinSymbol = null;
           }
         }
+      }
+      else
+      {
+        // The document already holds the family, so its first symbol is this document's pin.
+        this.pinSymbol = this.CurrentDoc.GetElement(family.GetFamilySymbolIds().FirstOrDefault()) as FamilySymbol;
       }
     }
 
@@ -365,8 +369,8 @@ namespace TordaTro.dataStructures
 
     public void AddPins(List<AddPinRequest> pinInfo, Units units, Action onComplete)
     {
-      // Nothing is done and onComplete is never called when the list is empty or the pin family
-      // failed to load.
+      // Nothing is placed when the list is empty or the pin family failed to load; onComplete is
+      // still called.
       if (pinInfo?.Count > 0 && this.pinSymbol != null)
       {
         var pinsToAdd = new List<Tuple<XYZ, rColor>>();
@@ -396,6 +400,10 @@ namespace TordaTro.dataStructures
 
           onComplete?.Invoke();
         }
+      }
+      else
+      {
+        onComplete?.Invoke();
       }
     }
     #endregion
@@ -585,9 +593,8 @@ namespace TordaTro.dataStructures
               //check if intersection actually intersects
               var lineLength = Math.Abs(line.Item1.DistanceTo(line.Item2));
               var intersectionLength = Math.Abs(line.Item1.DistanceTo(intersection));
-              // Only checks the distance from the start point. It does not check which side of the
-              // start the hit lies on.
-              if (lineLength > intersectionLength)
+              // The hit must lie ahead of the start point and before the end point.
+              if (parameter >= 0 && lineLength > intersectionLength)
               {
                 //short cut for intersections
                 cornerAdded = true;

@@ -37,6 +37,13 @@ namespace TordaTro.Tests
       Assert.Equal(new[] { 914.4, 609.6, 0 }, point, new Tolerance());
       Assert.Same(previous, host.View3D.SketchPlane);
       Assert.False(host.View3D.IsActiveWorkPlaneVisible);
+
+      host.View3D.SketchPlane = null;
+      host.UIDoc.Selection.QueueObjectPick(FrontFace(host));
+      host.UIDoc.Selection.QueuePointPick(new XYZ(3, 0.5, 2));
+      Assert.NotNull(Pick(host, Units.Feet).point);
+      Assert.Null(host.View3D.SketchPlane);
+      Assert.False(host.View3D.IsActiveWorkPlaneVisible);
     }
 
     [Fact]

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Autodesk.Revit.DB;
 using repoInterface.dataTypes.customTickets;
 using Xunit;
@@ -70,6 +72,38 @@ namespace TordaTro.Tests
       Assert.True(pins[0].Point.IsAlmostEqualTo(new XYZ(13, 21, 32)));
       Assert.True(pins[1].Point.IsAlmostEqualTo(new XYZ(13, 21, 32.0006)));
       Assert.Throws<ArgumentException>(() => host.Manager.AddPins(new List<AddPinRequest> { Pin("a", 9, 9, 9) }, Units.Meters, null));
+    }
+
+    [Fact]
+    public void EveryCallCompletesWhenNothingIsPlacedOrTheUserDeletedThePin()
+    {
+      var host = new Host().WithSampleModel();
+      var done = 0;
+      host.Manager.AddPins(new List<AddPinRequest>(), Units.Feet, () => done++);
+      host.Manager.AddPins(new List<AddPinRequest> { Pin("a", 0, 0, 0), Pin("b", 1, 0, 0), Pin("c", 2, 0, 0) }, Units.Feet, () => done++);
+      host.Idle();
+      var pins = Pins(host);
+      host.Doc.Delete(pins[0].Id);
+      host.Doc.Delete(pins[1].Id);
+      host.Manager.RemovePin("a", () => done++);
+      host.Manager.RemoveAllPins(() => done++);
+      host.Idle();
+      Assert.Equal(4, done);
+      Assert.Empty(Pins(host));
+    }
+
+    [Fact]
+    public void RequestsMadeFromTwoThreadsAtOnceAreRun()
+    {
+      var host = new Host().WithSampleModel();
+      for (var i = 0; i < 5000; i++)
+      {
+        using (var start = new Barrier(4))
+        {
+          Task.WaitAll(Enumerable.Range(0, 4).Select(t => Task.Run(() => { start.SignalAndWait(); host.Manager.SelectPin(null); })).ToArray());
+        }
+        Assert.Equal(5, host.Idle());
+      }
     }
 
     [Fact]

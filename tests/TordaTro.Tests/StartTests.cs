@@ -50,6 +50,10 @@ namespace TordaTro.Tests
       {
         File.Move(rfa + ".aside", rfa);
       }
+      var loaded = host.NewDocument("Loaded.rvt");
+      loaded.LoadFamily(rfa, out _);
+      host.Activate(loaded.AddElement(new View3D("{3D}")));
+      Assert.True(host.Manager.SupportsPins);
     }
 
     [Fact]
@@ -76,6 +80,11 @@ namespace TordaTro.Tests
       host.Activate(host.NewDocument("Metric1.rvt", UnitSystem.Metric).AddElement(new View3D("{3D}")));
       host.Activate(host.NewDocument("Metric2.rvt", UnitSystem.Metric).AddElement(new View3D("{3D}")));
       Assert.Equal(new List<Units> { Units.Millimeters }, seen);
+
+      // Two unsaved projects share an empty path but are still two documents.
+      host.Activate(host.NewDocument("").AddElement(new View3D("{3D}")));
+      host.Activate(host.NewDocument("", UnitSystem.Metric).AddElement(new View3D("{3D}")));
+      Assert.Equal(new List<Units> { Units.Millimeters, Units.Feet, Units.Millimeters }, seen);
     }
 
     [Fact]

@@ -103,7 +103,7 @@ namespace TordaTro.Tests
     {
       var host = new Host().WithSampleModel();
       var camera = new[] { new[] { 5, 4, 20.0 }, new[] { 0, 1, 0.0 }, new[] { 0, 0, -1.0 } };
-      host.Manager.MoveViewpoint(Ticket("perspective", camera[0], camera[1], camera[2], 0, Clip(0, 1, 0, -4, 1), Clip(1, 0, 0, -3, -1)), Units.Feet);
+      host.Manager.MoveViewpoint(Ticket("perspective", camera[0], camera[1], camera[2], 0, Clip(0, 1, 0, -4, 1), Clip(1, 0, 0, -3, -1), Clip(0, 1, 0, 2, -1)), Units.Feet);
       host.Idle();
       var box = host.View3D.GetSectionBox();
       Assert.True(host.View3D.IsSectionBoxActive);

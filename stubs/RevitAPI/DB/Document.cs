@@ -52,9 +52,14 @@ namespace Autodesk.Revit.DB
 
     public Element GetElement(ElementId id) => id != null && elements.TryGetValue(id, out var e) ? e : null;
 
+    /// <summary>Removes the element; like Revit, throws when the document has no element with that id.</summary>
     public ICollection<ElementId> Delete(ElementId id)
     {
-      return elements.Remove(id) ? new List<ElementId> { id } : new List<ElementId>();
+      if (!elements.Remove(id))
+      {
+        throw new Exceptions.ArgumentException("The element does not exist in the document.");
+      }
+      return new List<ElementId> { id };
     }
 
     public void Regenerate() { }
@@ -83,7 +88,8 @@ namespace Autodesk.Revit.DB
     public Transaction(Document document) { this.document = document; }
     public Transaction(Document document, string name) : this(document) { Name = name; }
     public string Name { get; private set; }
-    public TransactionStatus Status { get; private set; } = TransactionStatus.Uninitialized;
+    private TransactionStatus Status { get; set; } = TransactionStatus.Uninitialized;
+    public TransactionStatus GetStatus() => Status;
 
     public TransactionStatus Start(string name)
     {
@@ -106,16 +112,24 @@ namespace Autodesk.Revit.DB
       return Status;
     }
 
+    /// <summary>Like Revit, throws unless the transaction has been started and not yet ended.</summary>
     public TransactionStatus RollBack()
+    {
+      if (Status != TransactionStatus.Started)
+      {
+        throw new Exceptions.InvalidOperationException("The transaction has not been started or has already ended.");
+      }
+      return Status = TransactionStatus.RolledBack;
+    }
+
+    /// <summary>Rolls back a transaction still open.</summary>
+    public void Dispose()
     {
       if (Status == TransactionStatus.Started)
       {
-        Status = TransactionStatus.RolledBack;
+        RollBack();
       }
-      return Status;
     }
-
-    public void Dispose() => RollBack();
   }
 
   public class FilteredElementCollector : IEnumerable<Element>
@@ -216,6 +230,11 @@ namespace Autodesk.Revit.Exceptions
   public class InvalidOperationException : ApplicationException
   {
     public InvalidOperationException(string message) : base(message) { }
+  }
+
+  public class ArgumentException : ApplicationException
+  {
+    public ArgumentException(string message) : base(message) { }
   }
 
   /// <summary>Thrown when the user cancels an interactive pick (Esc).</summary>
