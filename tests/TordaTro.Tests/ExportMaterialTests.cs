@@ -133,7 +133,7 @@ namespace TordaTro.Tests
         Connect(new AssetPropertyReference("generic_diffuse"), Bitmap(diffuse + "|" + other,
           new AssetPropertyDistance("texture_RealWorldScaleX", 0.6096, m), new AssetPropertyDistance("texture_RealWorldScaleY", 0.6096, m),
           new AssetPropertyDistance("texture_RealWorldOffsetX", 0.3048, m), new AssetPropertyDistance("texture_RealWorldOffsetY", 0.3048, m),
-          new AssetPropertyDistance("texture_WAngle", 90, UnitTypeId.Degrees))),
+          new AssetPropertyDouble("texture_WAngle", 90))),
         new AssetPropertyString("generic_comment", "")))).Id;
       host.Material.AppearanceAssetId = generic;
       var wood = doc.AddElement(new AppearanceAssetElement("Wood", new Asset("HardwoodSchema",

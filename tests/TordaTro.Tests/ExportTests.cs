@@ -126,6 +126,17 @@ namespace TordaTro.Tests
     }
 
     [Fact]
+    public void IntegerAndYesNoParametersAreExportedWithoutUnits()
+    {
+      var host = new Host().WithSampleModel();
+      host.Wall.Parameters.Insert(new Parameter("Count", BuiltInParameterGroup.PG_CONSTRAINTS, 4, SpecTypeId.Int.Integer));
+      host.Wall.Parameters.Insert(new Parameter("Room Bounding", BuiltInParameterGroup.PG_CONSTRAINTS, 1, SpecTypeId.Boolean.YesNo));
+      Assert.Null(Export(host, p => { }));
+      var metadata = Nodes().Single(n => (string)n["name"] == "Wall 1")["metadata"];
+      Assert.Equal(new[] { "4", "1" }, new[] { "Constraints::Count", "Constraints::Room Bounding" }.Select(k => (string)metadata[k]));
+    }
+
+    [Fact]
     public void ALoadedLinkGetsItsOwnNodeBesideTheHostElements()
     {
       var host = new Host().WithSampleModel();

@@ -147,6 +147,10 @@ namespace TordaTro.Exporter.Collectors
             {
                 formatOptions = new FormatOptions(parameter.GetUnitTypeId());
             }
+            else if (!UnitUtils.IsMeasurableSpec(parameter.Definition.GetSpecTypeId()))
+            {
+                return null;
+            }
             else
             {
                 formatOptions = this.units.GetFormatOptions(parameter.Definition.GetSpecTypeId());

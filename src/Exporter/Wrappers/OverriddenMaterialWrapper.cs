@@ -61,7 +61,7 @@ namespace TordaTro.Exporter.Wrappers
             string id = OverriddenTransparency.ToString();
             if (IsColorOverridden)
             {
-                id += OverriddenColor.GetHashCode();
+                id += ":" + OverriddenColor.GetHashCode();
             }
 
             return id;

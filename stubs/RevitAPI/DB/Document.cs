@@ -218,6 +218,11 @@ namespace Autodesk.Revit.Exceptions
     public InvalidOperationException(string message) : base(message) { }
   }
 
+  public class ArgumentException : ApplicationException
+  {
+    public ArgumentException(string message) : base(message) { }
+  }
+
   /// <summary>Thrown when the user cancels an interactive pick (Esc).</summary>
   public class OperationCanceledException : ApplicationException
   {

@@ -32,6 +32,8 @@ namespace Autodesk.Revit.DB
     public static ForgeTypeId Length => new ForgeTypeId("autodesk.spec.aec:length-2.0.0");
     public static ForgeTypeId Area => new ForgeTypeId("autodesk.spec.aec:area-2.0.0");
     public static ForgeTypeId Angle => new ForgeTypeId("autodesk.spec.aec:angle-2.0.0");
+    public static class Int { public static ForgeTypeId Integer => new ForgeTypeId("autodesk.spec:spec.int64-2.0.0"); }
+    public static class Boolean { public static ForgeTypeId YesNo => new ForgeTypeId("autodesk.spec:spec.bool-1.0.0"); }
   }
 
   public static class UnitTypeId
@@ -65,6 +67,9 @@ namespace Autodesk.Revit.DB
       { UnitTypeId.Meters.TypeId, "m" }, { UnitTypeId.Feet.TypeId, "ft" }, { UnitTypeId.Inches.TypeId, "in" },
       { UnitTypeId.SquareMeters.TypeId, "m²" }, { UnitTypeId.SquareFeet.TypeId, "ft²" }, { UnitTypeId.Degrees.TypeId, "°" }
     };
+
+    /// <summary>Whether the spec has units: a number of a kind (length, area, angle), not an integer, yes/no or reference.</summary>
+    public static bool IsMeasurableSpec(ForgeTypeId specTypeId) => new[] { SpecTypeId.Length, SpecTypeId.Area, SpecTypeId.Angle }.Any(s => s.StrictlyEquals(specTypeId));
 
     public static bool IsUnit(ForgeTypeId unit) => unit != null && perInternal.ContainsKey(unit.TypeId);
 
@@ -139,6 +144,10 @@ namespace Autodesk.Revit.DB
 
     public FormatOptions GetFormatOptions(ForgeTypeId specTypeId)
     {
+      if (!UnitUtils.IsMeasurableSpec(specTypeId))
+      {
+        throw new Autodesk.Revit.Exceptions.ArgumentException("specTypeId is not a measurable spec identifier. See UnitUtils.IsMeasurableSpec(ForgeTypeId).");
+      }
       var o = options[specTypeId.TypeId];
       return new FormatOptions(o.GetUnitTypeId()) { Accuracy = o.Accuracy };
     }

@@ -46,6 +46,12 @@ namespace Autodesk.Revit.DB.Visual
     public AssetPropertyReference(string name) : base(name, AssetPropertyType.Reference) { }
   }
 
+  public class AssetPropertyDouble : AssetProperty
+  {
+    public AssetPropertyDouble(string name, double value) : base(name, AssetPropertyType.Double1) { Value = value; }
+    public double Value { get; }
+  }
+
   public class AssetPropertyDistance : AssetProperty
   {
     private readonly ForgeTypeId unit;

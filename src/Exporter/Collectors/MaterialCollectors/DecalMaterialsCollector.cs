@@ -106,7 +106,7 @@ namespace TordaTro.Exporter.Collectors.MaterialCollectors
                 {
                     if (!processedTexturesToMaterialIndexMap.ContainsKey(texturePath))
                     {
-                        var texture = Image.FromFile(texturePath);
+                        using var texture = Image.FromFile(texturePath);
                         var textureIndex = repoExporter.AddTexture(texturePath, (byte[])imageConverter.ConvertTo(texture, typeof(byte[])), texture.Width, texture.Height);
                         // Decal materials use a fixed 128,128,128 diffuse with alpha 1; the
                         // texture supplies the visible colour. Line weight -1 marks a non-line

@@ -273,14 +273,12 @@ namespace TordaTro.Exporter.Collectors.MaterialCollectors
             
             public MaterialId(MaterialNode materialNode, Document document, OverriddenMaterialWrapper overriddenMaterial)
             {
-                // The parts are joined without separators, so keys differ only if the concatenated
-                // text differs.
-                id = $"{document.PathName}{materialNode.MaterialId.IntegerValue}{overriddenMaterial.GetId()}";
+                id = $"{document.PathName}:{materialNode.MaterialId.IntegerValue}:{overriddenMaterial.GetId()}";
             }
             
             public MaterialId(MaterialNode materialNode, Document document, ElementId elementId)
             {
-                id = $"{document.PathName}{materialNode.MaterialId.IntegerValue}{elementId.IntegerValue}";
+                id = $"{document.PathName}:{materialNode.MaterialId.IntegerValue}:{elementId.IntegerValue}";
             }
 
             public override bool Equals(object other)

@@ -93,9 +93,8 @@ namespace TordaTro.Exporter.Collectors.MaterialCollectors
 
             Asset lastFoundAsset = null;
             // A bitmap on a listed diffuse property wins at once. Otherwise the last bitmap found
-            // on any other property is used as a fallback. That fallback is only applied when the
-            // final property has no connected asset, so it is skipped if the last property carries
-            // a connection.
+            // on any other property is used as a fallback, loaded once the last property has been
+            // read.
             for (int i = 0; i < materialRenderingAsset.Size; i++)
             {
                 var assetProperty = materialRenderingAsset[i];
@@ -118,7 +117,7 @@ namespace TordaTro.Exporter.Collectors.MaterialCollectors
                         }
                     }
                 }
-                else if (i == materialRenderingAsset.Size - 1 && lastFoundAsset != null) // last property in material
+                if (i == materialRenderingAsset.Size - 1 && lastFoundAsset != null) // last property in material
                 {
                     LoadTexture(materialWrapper, lastFoundAsset);
                 }
@@ -147,7 +146,7 @@ namespace TordaTro.Exporter.Collectors.MaterialCollectors
             // exporter index and the image is read only once.
             if (!pathToTextureToIndexMap.ContainsKey(pathToTexture))
             {
-                var imageFromFile = System.Drawing.Image.FromFile(pathToTexture);
+                using var imageFromFile = System.Drawing.Image.FromFile(pathToTexture);
                 pathToTextureToIndexMap.Add(pathToTexture, dataExporter.AddTexture(pathToTexture, (byte[])imageConverter.ConvertTo(imageFromFile, typeof(byte[])), imageFromFile.Width, imageFromFile.Height));
             }
 
@@ -194,7 +193,7 @@ namespace TordaTro.Exporter.Collectors.MaterialCollectors
             }
 
             // https://www.revitapidocs.com/2024/84ad65fa-fb76-c1f1-b5da-5c1cb74c860a.htm
-            if (textureAsset.FindByName(UnifiedBitmap.TextureWAngle) is AssetPropertyDistance rotationAngle)
+            if (textureAsset.FindByName(UnifiedBitmap.TextureWAngle) is AssetPropertyDouble rotationAngle)
             {
                 // The angle value is taken as degrees and converted to radians. Rotation is
                 // multiplied after scale and offset.
