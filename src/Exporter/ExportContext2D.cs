@@ -164,8 +164,8 @@ namespace TordaTro.Exporter
                 if (triangleMesh.Visibility != Visibility.Visible)
                     return RenderNodeAction.Skip;
 
-                // The transform stack here holds only the innermost instance or link transform;
-                // transforms are not composed as in the 3D context.
+                // The top of the transform stack is every enclosing instance and link transform
+                // composed, as in the 3D context.
                 if (transformsStack.Any())
                     triangleMesh = triangleMesh.get_Transformed(transformsStack.Peek());
 
@@ -259,7 +259,8 @@ namespace TordaTro.Exporter
         {
             var transform = node.GetTransform();
 
-            transformsStack.Push(transform);
+            // Composes onto the parent transform, so nested instances accumulate placement.
+            transformsStack.Push(transformsStack.Any() ? transformsStack.Peek() * transform : transform);
 
             return RenderNodeAction.Proceed;
         }
@@ -285,8 +286,8 @@ namespace TordaTro.Exporter
 
         private void SetCropBoxVisibility(bool visible)
         {
-            // Changing CropBoxVisible needs an open transaction. Any failure is rolled back and
-            // swallowed, so visibility may simply stay unchanged.
+            // Changing CropBoxVisible needs an open transaction. Any failure rolls back a started
+            // transaction and is swallowed, so visibility may simply stay unchanged.
             using (var tr = new Transaction(documentsStack.Peek()))
             {
                 try
@@ -299,7 +300,8 @@ namespace TordaTro.Exporter
                 }
                 catch (Exception)
                 {
-                    tr.RollBack();
+                    if (tr.GetStatus() == TransactionStatus.Started)
+                        tr.RollBack();
                 }
             }
         }
@@ -310,7 +312,7 @@ namespace TordaTro.Exporter
 
             documentsStack.Push(linkedDocument);
             totalNodesCollector.AddLinkDocument(linkedDocument);
-            transformsStack.Push(node.GetTransform());
+            transformsStack.Push(transformsStack.Any() ? transformsStack.Peek().Multiply(node.GetTransform()) : node.GetTransform());
 
             return RenderNodeAction.Proceed;
         }

@@ -98,6 +98,21 @@ namespace TordaTro.Tests
       Assert.True(points.Max(p => p[0]) - points.Min(p => p[0]) > 0.01 && points.Max(p => p[2]) - points.Min(p => p[2]) > 0.01);
     }
 
+    [Fact]
+    public void AnnotationFacesInNestedInstancesTakeEveryInstanceTransform()
+    {
+      var host = new Host().WithSampleModel();
+      var triangle = new Mesh(new[] { new XYZ(0, 0, 0), new XYZ(1, 0, 0), new XYZ(1, 1, 0) }, new[] { 0, 1, 2 });
+      var inner = new GeometryInstance(new GeometryElement(new[] { new PlanarFace(triangle, XYZ.BasisZ, XYZ.Zero) }), Transform.CreateTranslation(new XYZ(0, 5, 0)));
+      var outer = new GeometryInstance(new GeometryElement(new[] { inner }), Transform.CreateTranslation(new XYZ(3, 0, 0)));
+      host.Doc.AddElement(new Element("Symbol") { Category = Annotation, OwnerViewId = host.Plan.Id, Geometry = new GeometryElement(new[] { outer }) });
+
+      var nodes = Export(host, new List<Exportable2DView> { new Exportable2DView(host.Plan.Id.IntegerValue, host.Plan.Name, "Floor Plan") });
+
+      var triangles = Geometries(nodes, "2D Views", "FloorPlan", "Level 1", "Annotations").Single();
+      Assert.Equal(new double[] { 3, 5, 0, 4, 5, 0, 4, 6, 0 }, triangles["vertices"].ToObject<double[]>());
+    }
+
     private static JArray Export(Host host, List<Exportable2DView> views)
     {
       var path = Path.GetTempFileName();

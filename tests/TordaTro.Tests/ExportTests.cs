@@ -142,6 +142,21 @@ namespace TordaTro.Tests
     }
 
     [Fact]
+    public void RPCNormalsTurnWithThePointsIntoProjectCoordinates()
+    {
+      var host = new Host().WithSampleModel();
+      host.Doc.ActiveProjectLocation.SetTotalTransform(Transform.CreateRotation(XYZ.BasisZ, Math.PI / 2));
+      var upright = new Mesh(new[] { XYZ.Zero, XYZ.BasisX, XYZ.BasisZ }, new[] { 0, 1, 2 });
+      host.Doc.AddElement(new Element("Person") { Category = new Category(BuiltInCategory.OST_Entourage, "Entourage", CategoryType.Model), IsRPC = true, Geometry = new GeometryElement(new[] { upright }) });
+      Assert.Null(Export(host, p => { }));
+
+      // The triangle faces -Y; turned back a quarter about Z with its points, it faces -X.
+      var person = Nodes().Single(n => (string)n["name"] == "Person")["geometry"];
+      Assert.Equal(new[] { 0, -0.3048, 0 }, person["vertices"].Values<double>().Skip(3).Take(3).Select(x => Math.Round(x, 6)));
+      Assert.Equal(new double[] { -1, 0, 0, -1, 0, 0, -1, 0, 0 }, person["normals"].Values<double>().Select(x => Math.Round(x, 6)));
+    }
+
+    [Fact]
     public void CancelDuringTheExportAndANon3DViewWriteNoFile()
     {
       var host = new Host().WithSampleModel();

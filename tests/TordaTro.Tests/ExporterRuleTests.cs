@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -7,6 +8,7 @@ using RepoFileExporter;
 using RepoFileExporter.dataStructures;
 using TordaTro.Exporter.Collectors;
 using TordaTro.Exporter.Collectors.MaterialCollectors.OverriddenMaterials;
+using TordaTro.Exporter.Converters;
 using TordaTro.Exporter.DataStructures;
 using TordaTro.Exporter.Utils;
 using TordaTro.Exporter.Wrappers;
@@ -53,16 +55,52 @@ namespace TordaTro.Tests
     {
       var box = new BoundingBoxXYZ { Min = XYZ.Zero, Max = new XYZ(10, 10, 10), Transform = Transform.CreateTranslation(new XYZ(100, 0, 0)) };
       var mesh = new MeshWrapper(0, Primitive.Line);
-      var ends = new[] { new XYZ(101, 1, 1), new XYZ(109, 1, 1), new XYZ(105, 5, 5), new XYZ(115, 5, 5), new XYZ(95, 5, 5), new XYZ(105, 5, 2), new XYZ(120, 0, 0), new XYZ(130, 0, 0) };
+      var ends = new[] { new XYZ(101, 1, 1), new XYZ(109, 1, 1), new XYZ(105, 5, 5), new XYZ(115, 5, 5), new XYZ(95, 5, 5), new XYZ(105, 5, 2), new XYZ(120, 0, 0), new XYZ(130, 0, 0),
+        new XYZ(95, 8, 8), new XYZ(115, 8, 8), new XYZ(105, 2, 2), new XYZ(115, 2, 2), new XYZ(105, 4, 2) };
       mesh.Vertices.AddRange(ends.Select(p => new Vertex(p)));
-      for (var i = 0; i < ends.Length; i += 2)
+      for (var i = 0; i + 1 < ends.Length; i += 2)
       {
         mesh.Faces.Add(new Face(i, i + 1));
       }
+      // A polyline's next segment shares the outside end (115, 2, 2).
+      mesh.Faces.Add(new Face(11, 12));
       GeometryUtils.ClipLinesMeshWrapper(box, mesh, false);
 
-      Assert.Equal(new[] { "(101, 1, 1)-(109, 1, 1)", "(105, 5, 5)-(110, 5, 5)", "(100, 5, 3.5)-(105, 5, 2)" },
+      Assert.Equal(new[] { "(101, 1, 1)-(109, 1, 1)", "(105, 5, 5)-(110, 5, 5)", "(100, 5, 3.5)-(105, 5, 2)", "(100, 8, 8)-(110, 8, 8)", "(105, 2, 2)-(110, 2, 2)", "(110, 3, 2)-(105, 4, 2)" },
         mesh.Faces.Select(f => Text(mesh.Vertices[f.Index0].Position) + "-" + Text(mesh.Vertices[f.Index1].Position)));
+    }
+
+    [Fact]
+    public void A2DElementComingFirstFromALinkGetsItsViewsNodeUnderTheLinkNode()
+    {
+      var host = new Host();
+      var plan = host.Doc.AddElement(new ViewPlan("Level 1", ViewType.FloorPlan, host.Doc.AddElement(new Level("Level 1", 0))));
+      var exporter = new BIMDataExporter();
+      var collector = new TotalNodesCollector(exporter, Units.Feet);
+      collector.AddRootNode(host.Doc);
+      collector.AddLinkDocument(host.NewDocument("Linked.rvt"));
+      var annotations = new ElementWrapper("Annotations");
+      annotations.GeometryWrapper.AddMeshWrapper(Triangle(0));
+      collector.Process2DElement(annotations, plan, annotations.GeometryWrapper);
+      var path = Path.GetTempFileName();
+      exporter.ExportToFile(path);
+      var nodes = (JArray)JObject.Parse(File.ReadAllText(path))["nodes"];
+      File.Delete(path);
+
+      Assert.Equal(new[] { "Sample<-1", "Link - Linked<0", "2D Views<1", "FloorPlan<2", "Level 1<3", "Annotations<4", "<5" }, nodes.Select(n => n["name"] + "<" + n["parent"]));
+    }
+
+    [Fact]
+    public void ATransformedTextNoteKeepsItsOwnDirectionsTurnedByTheTransform()
+    {
+      var note = new TextNote("Hi", new XYZ(1, -2, 4), XYZ.BasisX, XYZ.BasisZ, 0.01, 1);
+      var converter = new TextConverter();
+      var mesh = converter.GetGeometryFromTextNode(new TextNode(note), Transform.CreateRotation(XYZ.BasisZ, Math.PI / 2));
+
+      // Turned a quarter about Z, the note's upright plane y = -2 becomes x = 2; only the plane is
+      // checked, as Mono lays a private font's line out at a stray offset now and then.
+      Assert.All(mesh.Vertices, v => Assert.Equal(2, v.Position.X, 9));
+      Assert.True(mesh.Vertices.Max(v => v.Position.Z) - mesh.Vertices.Min(v => v.Position.Z) > 0.01);
     }
 
     [Fact]

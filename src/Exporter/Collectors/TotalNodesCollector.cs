@@ -83,6 +83,12 @@ namespace TordaTro.Exporter.Collectors
             var nodesFromDocumentCollector = nodesCollectors.Peek();
             if (!nodesFromDocumentCollector.Is2DViewsRootIndexPresent)
             {
+                // A link document's node is created lazily, as in ProcessElement, so the 2D views
+                // node has a parent when a 2D element comes first.
+                if (!nodesFromDocumentCollector.IsRootIndexPresent)
+                {
+                    nodesFromDocumentCollector.SetRootNodeIndex(AddDocumentNode(nodesFromDocumentCollector.Document, rootNodeIndex, linkDocuments.Contains(nodesFromDocumentCollector.Document.PathName)));
+                }
                 nodesFromDocumentCollector.Add2DViewsRootNode();
             }
             // Peek again returns the same collector as above, because adding the 2D views root

@@ -105,7 +105,8 @@ namespace TordaTro.Exporter.Converters
                     triangleFaceCollection[triangleVertices] = transform.Scale * triangle.get_Vertex(triangleVertices);
                 }
 
-                XYZ meshCrossProduct = CrossProductFromTriangle(triangleFaceCollection);
+                // The normal is turned by the same inverse project transform as the points.
+                XYZ meshCrossProduct = projectTransformInverse.OfVector(CrossProductFromTriangle(triangleFaceCollection));
 
                 int presentVertexInMesh = meshWrapper.Vertices.Count;
 

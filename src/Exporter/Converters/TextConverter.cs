@@ -42,12 +42,13 @@ namespace TordaTro.Exporter.Converters
             // The font height is scaled up by 32 before layout; GetGraphicsPath divides
             // coordinates by internalScale (40) afterwards, so a 0.01 font height gives 0.32 here.
             float scaledFontHeight = (32) * (float)textNode.FontHeight;
-            // The note's text, with every "\r" widened to "\r\n" and the last character removed.
+            // The note's text, with the last character removed and every other "\r" widened to
+            // "\r\n".
             string plainText = GetSanitisedPlainText(textNode);
             var origin = GetBoundingRectangle(textNode, internalScale, scaledFontHeight);
-            var format = GetStringFormat(textNode);
+            using var format = GetStringFormat(textNode);
             // Style 0 is FontStyle.Regular.
-            GraphicsPath graphicsPath = GetGraphicsPath(plainText, centerLineTextFontFamily, 0, scaledFontHeight, origin, format);
+            using GraphicsPath graphicsPath = GetGraphicsPath(plainText, centerLineTextFontFamily, 0, scaledFontHeight, origin, format);
             var mesh = GetMeshWrapperFromGraphicsPath(graphicsPath);
 
             // Merging duplicate vertices has to come before CleanFaces, because flipped and
@@ -57,8 +58,8 @@ namespace TordaTro.Exporter.Converters
             CleanFaces(mesh);
 
             var position = transform is null ? textNode.Position : transform.OfPoint(textNode.Position);
-            var baseDirection = transform is null ? textNode.BaseDirection : transform.BasisX;
-            var upDirection = transform is null ? textNode.UpDirection : transform.BasisY;
+            var baseDirection = transform is null ? textNode.BaseDirection : transform.OfVector(textNode.BaseDirection);
+            var upDirection = transform is null ? textNode.UpDirection : transform.OfVector(textNode.UpDirection);
             for (int v = 0; v < mesh.Vertices.Count; v++)
             {
                 var vert = mesh.Vertices[v];
@@ -122,7 +123,7 @@ namespace TordaTro.Exporter.Converters
             // types are left for the loop over the path.
             graphicsPath.Flatten();
 
-            Matrix mtx = new Matrix();
+            using Matrix mtx = new Matrix();
             // The negative Y scale flips GDI+'s downward Y axis so it points up like the note's up
             // direction, and dividing by internalScale cancels the up-scaling done before layout.
             mtx.Scale(1f / internalScale, -1/ internalScale);
@@ -133,10 +134,10 @@ namespace TordaTro.Exporter.Converters
 
         private string GetSanitisedPlainText(TextNode textNode)
         {
-            var plainText = textNode.GetFormattedText().GetPlainText().Replace("\r", "\r\n");
-            // Drops the final character, which is taken to be a trailing line break, so it adds no
-            // empty line to the layout. Empty text would make Remove throw.
-            return plainText.Remove(plainText.Length - 1);
+            var plainText = textNode.GetFormattedText().GetPlainText();
+            // Drops the final character, which is taken to be a trailing line break, before the
+            // widening, so it adds no empty line to the layout. Empty text would make Remove throw.
+            return plainText.Remove(plainText.Length - 1).Replace("\r", "\r\n");
         }
 
         private StringFormat GetStringFormat(TextNode textNode)
@@ -232,15 +233,14 @@ namespace TordaTro.Exporter.Converters
         }
 
         /// <summary>
-        /// Joins the hash codes of the coordinates, so only points with bit-identical coordinates
-        /// are merged; Similar's tolerance is not used here. Different points whose hash strings
-        /// happen to join to the same text would also be merged.
+        /// Joins the bit patterns of the coordinates with separators, so only points with
+        /// bit-identical coordinates are merged; Similar's tolerance is not used here.
         /// </summary>
         private string GetHashFromVertex(Vertex vertex)
         {
-            return vertex.Position.X.GetHashCode().ToString() +
-                   vertex.Position.Y.GetHashCode().ToString() +
-                   vertex.Position.Z.GetHashCode().ToString();
+            return BitConverter.DoubleToInt64Bits(vertex.Position.X) + "," +
+                   BitConverter.DoubleToInt64Bits(vertex.Position.Y) + "," +
+                   BitConverter.DoubleToInt64Bits(vertex.Position.Z);
         }
 
         private void RemoveDuplicatesVerts(MeshWrapper mesh)

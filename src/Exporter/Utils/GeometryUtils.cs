@@ -50,20 +50,16 @@ namespace TordaTro.Exporter.Utils
                 
                 var is0InsideBBox = IsPointInsideBbox(bbox, edge0.Position, ignoreZ);
                 var is1InsideBBox = IsPointInsideBbox(bbox, edge1.Position, ignoreZ);
+                // Each end outside the bbox is cut where the segment enters the bbox from that end.
+                var intersection0 = is0InsideBBox ? null : GetLineBboxIntersection(bbox.Min, bbox.Max, edge0.Position, edge1.Position, true);
+                var intersection1 = is1InsideBBox ? null : GetLineBboxIntersection(bbox.Min, bbox.Max, edge1.Position, edge0.Position, true);
 
-                if (is0InsideBBox || is1InsideBBox) // at least one point is inside the bbox
+                if (is0InsideBBox || is1InsideBBox || intersection0 != null && intersection1 != null) // the segment reaches into the bbox
                 {
-                    if (!is0InsideBBox || !is1InsideBBox) // at least one point is outside the bbox
-                    {
-                        // Only one end is replaced, so a segment whose two ends both lie outside
-                        // is never reached here.
-                        var intersection = GetLineBboxIntersection(bbox.Min, bbox.Max, edge0.Position, edge1.Position, true);
-                        if (intersection != null)
-                        {
-                            if (is0InsideBBox) edge1.Position = intersection;
-                            else edge0.Position = intersection;
-                        }
-                    }
+                    // A cut end gets a new vertex, so a vertex shared with a neighbouring segment
+                    // keeps its position for that segment.
+                    if (intersection0 != null) edge0 = new Vertex(intersection0);
+                    if (intersection1 != null) edge1 = new Vertex(intersection1);
                     // Each kept segment gets its own two vertices, so shared vertices are
                     // duplicated.
                     var faceIndex = (intersectedVertices.Count);
@@ -97,16 +93,18 @@ namespace TordaTro.Exporter.Utils
         }
 
         /// <summary>
-        /// Returns the first crossing found in the order min X, min Y, min Z, max X, max Y, max Z,
-        /// or null if the segment lies wholly beyond one side.
+        /// Returns the point where the segment, going from lineStart, enters the box through a
+        /// face, or null if it enters no face (lineStart inside, or the segment passes by).
         /// </summary>
         public static XYZ GetLineBboxIntersection(XYZ bboxMin, XYZ bboxMax, XYZ lineStart, XYZ lineEnd, bool ignoreZ)
         {
             XYZ getIntersection(double fDst1, double fDst2, XYZ P1, XYZ P2) {  
-                // The same sign at both ends means the plane is not crossed; example: distances -2
-                // and 6 give t = 0.25, a quarter of the way along.
-                if ((fDst1 * fDst2) >= 0.0 || fDst1 == fDst2) return null;  
-                return P1 + (P2 - P1) * ( -fDst1 / (fDst2 - fDst1 ));  
+                // Distances are positive on the box's side of the plane, so only a crossing from
+                // outside in counts; example: distances -2 and 6 give t = 0.25, a quarter of the
+                // way along. A crossing beyond the box's extent in another axis is not on the face.
+                if ((fDst1 * fDst2) >= 0.0 || fDst1 == fDst2 || fDst1 > 0.0) return null;  
+                var point = P1 + (P2 - P1) * ( -fDst1 / (fDst2 - fDst1 ));  
+                return IsPointInsideBbox(new BoundingBoxXYZ { Min = bboxMin, Max = bboxMax }, point, ignoreZ) ? point : null;
             }
 
             if (lineEnd.X < bboxMin.X && lineStart.X < bboxMin.X ||
@@ -130,11 +128,11 @@ namespace TordaTro.Exporter.Utils
             }
             if (intersectionPoint == null)
             {
-                intersectionPoint = getIntersection(lineStart.X - bboxMax.X, lineEnd.X - bboxMax.X, lineStart, lineEnd);
+                intersectionPoint = getIntersection(bboxMax.X - lineStart.X, bboxMax.X - lineEnd.X, lineStart, lineEnd);
             }
             if (intersectionPoint == null)
             {
-                intersectionPoint = getIntersection(lineStart.Y - bboxMax.Y, lineEnd.Y - bboxMax.Y, lineStart, lineEnd);
+                intersectionPoint = getIntersection(bboxMax.Y - lineStart.Y, bboxMax.Y - lineEnd.Y, lineStart, lineEnd);
             }
             if (intersectionPoint == null)
             {
@@ -143,7 +141,7 @@ namespace TordaTro.Exporter.Utils
                     return null;
                 }
 
-                intersectionPoint = getIntersection(lineStart.Z - bboxMax.Z, lineEnd.Z - bboxMax.Z, lineStart, lineEnd);
+                intersectionPoint = getIntersection(bboxMax.Z - lineStart.Z, bboxMax.Z - lineEnd.Z, lineStart, lineEnd);
             }
 
             return intersectionPoint;

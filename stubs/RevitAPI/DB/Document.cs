@@ -106,6 +106,8 @@ namespace Autodesk.Revit.DB
       return Status;
     }
 
+    public TransactionStatus GetStatus() => Status;
+
     public TransactionStatus RollBack()
     {
       if (Status == TransactionStatus.Started)

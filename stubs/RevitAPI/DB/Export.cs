@@ -125,7 +125,7 @@ namespace Autodesk.Revit.DB
   public class TextNode : RenderNode
   {
     private readonly TextNote note;
-    internal TextNode(TextNote note) { this.note = note; }
+    public TextNode(TextNote note) { this.note = note; }
     public FormattedText GetFormattedText() => new FormattedText(note.Text);
     public double FontHeight => note.FontHeight;
     public XYZ Position => note.Position;
