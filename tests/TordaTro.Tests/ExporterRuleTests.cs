@@ -54,7 +54,7 @@ namespace TordaTro.Tests
     public void LineClippingCutsCrossingSegmentsAtTheBoxFaceAndDropsOutsideOnes()
     {
       var box = new BoundingBoxXYZ { Min = XYZ.Zero, Max = new XYZ(10, 10, 10), Transform = Transform.CreateTranslation(new XYZ(100, 0, 0)) };
-      var mesh = new MeshWrapper(0, Primitive.Line);
+      var mesh = new MeshWrapper(0, Primitive.Lines);
       var ends = new[] { new XYZ(101, 1, 1), new XYZ(109, 1, 1), new XYZ(105, 5, 5), new XYZ(115, 5, 5), new XYZ(95, 5, 5), new XYZ(105, 5, 2), new XYZ(120, 0, 0), new XYZ(130, 0, 0),
         new XYZ(95, 8, 8), new XYZ(115, 8, 8), new XYZ(105, 2, 2), new XYZ(115, 2, 2), new XYZ(105, 4, 2) };
       mesh.Vertices.AddRange(ends.Select(p => new Vertex(p)));

@@ -49,7 +49,7 @@ namespace TordaTro.Exporter.Converters
                 // count is skipped.
                 if (quadPoints.Count == 4)
                 {
-                    decalMeshWrapper = new MeshWrapper(materialIndex, RepoFileExporter.dataStructures.Geometry.Primitive.TRIANGLES);
+                    decalMeshWrapper = new MeshWrapper(materialIndex, RepoFileExporter.dataStructures.Geometry.Primitive.Triangles);
                     AddVertices(decalMeshWrapper, quadPoints);
                     AddFaces(decalMeshWrapper);
                 }

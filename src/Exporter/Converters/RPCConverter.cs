@@ -40,7 +40,7 @@ namespace TordaTro.Exporter.Converters
 
             if (personGeomElement != null)   
             {
-                meshWrapper = new MeshWrapper(rpcMaterialIndex, RepoFileExporter.dataStructures.Geometry.Primitive.TRIANGLES);
+                meshWrapper = new MeshWrapper(rpcMaterialIndex, RepoFileExporter.dataStructures.Geometry.Primitive.Triangles);
                 ConvertGeometryElement(meshWrapper, personGeomElement, Transform.Identity);
             }
 

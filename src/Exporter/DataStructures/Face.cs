@@ -15,7 +15,7 @@ namespace TordaTro.Exporter.DataStructures
         {
             Index0 = index0;
             Index1 = index1;
-            Type = Primitive.LINES;
+            Type = Primitive.Lines;
         }
         /// <summary>
         /// A three-index face is a triangle.
@@ -25,7 +25,7 @@ namespace TordaTro.Exporter.DataStructures
             Index0 = index0;
             Index1 = index1;
             Index2 = index2;
-            Type = Primitive.TRIANGLES;
+            Type = Primitive.Triangles;
         }
 
         /// <summary>
@@ -53,7 +53,7 @@ namespace TordaTro.Exporter.DataStructures
         {
             // Negative indices would wrap to large values in the uint cast, so indices are
             // expected to be non-negative.
-            if (Type == Primitive.TRIANGLES)
+            if (Type == Primitive.Triangles)
             {
                 return new List<uint> { (uint)Index0, (uint)Index1, (uint)Index2 };
             }
@@ -73,7 +73,7 @@ namespace TordaTro.Exporter.DataStructures
         {
             // Only reversed lines count as flips; for example, (3,5) is the flip of (5,3).
             // Triangles always return false.
-            return (Type == Primitive.LINES && otherFace.Type == Primitive.LINES
+            return (Type == Primitive.Lines && otherFace.Type == Primitive.Lines
                                               && Index0 == otherFace.Index1
                                               && Index1 == otherFace.Index0);
         }
@@ -86,7 +86,7 @@ namespace TordaTro.Exporter.DataStructures
         {
             // A line whose two indices match is a zero-length segment. Triangles are never
             // reported as having no size.
-            return Type == Primitive.LINES &&
+            return Type == Primitive.Lines &&
                    Index0 == Index1;
         }
 

@@ -29,7 +29,7 @@ namespace TordaTro.Exporter.Utils
         /// </summary>
         internal static void ClipLinesMeshWrapper(BoundingBoxXYZ bbox, MeshWrapper meshWrapper, bool ignoreZ)
         {
-            if (meshWrapper.Type != Primitive.Line)
+            if (meshWrapper.Type != Primitive.Lines)
             {
                 // Only relevant for curves.
                 return;

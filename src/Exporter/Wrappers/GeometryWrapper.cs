@@ -31,7 +31,7 @@ namespace TordaTro.Exporter.Wrappers
                     new MeshWrapper(
                         materialIndex,
                         RepoFileExporter.dataStructures.Geometry.Primitive
-                            .Triangle)); // meshwrapper type triangle by default, refactor if we need other primitive types
+                            .Triangles)); // meshwrapper type triangle by default, refactor if we need other primitive types
             }
 
             return materialIdToMeshWrapperMap[materialIndex];

@@ -12,7 +12,7 @@ namespace TordaTro.Exporter.Wrappers
     /// </summary>
     internal class MeshWrapper
     {
-        public MeshWrapper(int materialIndex, Primitive type = Primitive.Triangle)
+        public MeshWrapper(int materialIndex, Primitive type = Primitive.Triangles)
         {
             Vertices = new List<Vertex>();
             Faces = new List<Face>();
@@ -37,7 +37,7 @@ namespace TordaTro.Exporter.Wrappers
         // Notes: all faces share the same material.
         public Geometry ConvertToGeometry(Units destUnits)
         {
-            if (Type == Primitive.Triangle)
+            if (Type == Primitive.Triangles)
             {
                 List<double> vertices = Get3DRepoVertices(destUnits);
                 List<float> normals = Get3DRepoNormals();

@@ -5,12 +5,7 @@ namespace RepoFileExporter.dataStructures.Geometry
   /// </summary>
   public enum Primitive
   {
-    // The source files use each of these spellings, so they are aliases of two values.
-    Triangle = 0,
     Triangles = 0,
-    TRIANGLES = 0,
-    Line = 1,
-    Lines = 1,
-    LINES = 1
+    Lines = 1
   }
 }
