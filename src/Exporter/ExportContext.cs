@@ -232,8 +232,8 @@ namespace TordaTro.Exporter
             // Polymeshes go into the mesh for the most recently processed material, so OnMaterial
             // must run before them.
             var meshWrapper = elementWrappersStack.Peek().GeometryWrapper.GetMeshWrapper(materialCollector.LastMaterialIndex);
-            var textureTtransform = materialCollector.GetTextureTransform(materialCollector.LastMaterialIndex);
-            var polymeshConverter = new PolymeshTopologyConverter(meshWrapper, node, transformsStack.Peek(), textureTtransform);
+            var textureTransform = materialCollector.GetTextureTransform(materialCollector.LastMaterialIndex);
+            var polymeshConverter = new PolymeshTopologyConverter(meshWrapper, node, transformsStack.Peek(), textureTransform);
 
             polymeshConverter.ProcessPolymesh();
         }

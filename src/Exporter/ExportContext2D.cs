@@ -177,8 +177,8 @@ namespace TordaTro.Exporter
 
                 for (var i = 0; i < triangleMesh.NumTriangles; i++)
                 {
-                    MeshTriangle mesh = triangleMesh.get_Triangle(i);
-                    annotationsTrianglesMesh.Faces.Add(new DataStructures.Face((int)mesh.get_Index(0) + initialVerticesIndex, (int)mesh.get_Index(1) + initialVerticesIndex, (int)mesh.get_Index(2) + initialVerticesIndex));
+                    MeshTriangle triangle = triangleMesh.get_Triangle(i);
+                    annotationsTrianglesMesh.Faces.Add(new DataStructures.Face((int)triangle.get_Index(0) + initialVerticesIndex, (int)triangle.get_Index(1) + initialVerticesIndex, (int)triangle.get_Index(2) + initialVerticesIndex));
                 }
             }
 

@@ -78,9 +78,9 @@ namespace TordaTro.Exporter.Collectors
             // nodes.
             var elementNodeIndex = this.dataExporter.AddNode(this.GetNodeName(elementWrapper.ElementName), viewNodeIndex);
 
-            foreach (var element in geometryWrapper.MeshWrappers)
+            foreach (var meshWrapper in geometryWrapper.MeshWrappers)
             {
-                if (element.Faces.Count <= 0)
+                if (meshWrapper.Faces.Count <= 0)
                 {
                     continue;
                 }
@@ -88,7 +88,7 @@ namespace TordaTro.Exporter.Collectors
                 this.dataExporter.AddNode(string.Empty,
                     elementNodeIndex,
                     null,
-                    element.ConvertToGeometry(this.destUnits));
+                    meshWrapper.ConvertToGeometry(this.destUnits));
             }
         }
 

@@ -126,18 +126,18 @@ namespace TordaTro.Exporter.Converters
             Queue<LinePatternSegment> linePatternSegmentsQueue =
                 new Queue<LinePatternSegment>(linePatternSegments);
             
-            List<XYZ> tess2 = TessellateCurve(curve);
+            List<XYZ> tessellation = TessellateCurve(curve);
 
             // The queue is used as a ring: each consumed segment is enqueued again so the pattern
             // repeats.
             var currentLineSegment = linePatternSegmentsQueue.Dequeue();
             double previousDistance = 0;
             //coming from the tessellation vertex indexes are incremental
-            for (int tessVertexIndex = 0; tessVertexIndex < tess2.Count - 1; tessVertexIndex++)
+            for (int tessVertexIndex = 0; tessVertexIndex < tessellation.Count - 1; tessVertexIndex++)
             {
                 //two current vertices
-                XYZ tessVertexA = tess2[tessVertexIndex];
-                XYZ tessVertexB = tess2[tessVertexIndex + 1];
+                XYZ tessVertexA = tessellation[tessVertexIndex];
+                XYZ tessVertexB = tessellation[tessVertexIndex + 1];
                 
                 //calculate the AB vector and the max distance to cover between A->B
                 XYZ tessABDir = tessVertexB.Subtract(tessVertexA).Normalize();
@@ -299,21 +299,21 @@ namespace TordaTro.Exporter.Converters
         /// <returns></returns>
         private List<XYZ> TessellateCurve(Curve curve)
         {
-            List<XYZ> forsythiaFlowers = new List<XYZ>();
+            List<XYZ> tessellation = new List<XYZ>();
 
             // Unbound lines and other curve types give an empty list, so nothing is emitted for
             // them.
             if (curve is Line && curve.IsBound)
             {
-                forsythiaFlowers.Add(curve.GetEndPoint(0));
-                forsythiaFlowers.Add(curve.GetEndPoint(1));
+                tessellation.Add(curve.GetEndPoint(0));
+                tessellation.Add(curve.GetEndPoint(1));
             }
             else if (curve is Arc || curve is Ellipse || curve is NurbSpline)
             {
-                forsythiaFlowers.AddRange(curve.Tessellate().ToList());
+                tessellation.AddRange(curve.Tessellate().ToList());
             }
 
-            return forsythiaFlowers;
+            return tessellation;
         }
     }
 }

@@ -57,7 +57,7 @@ namespace TordaTro.Exporter.Converters
             //polymeshes always have xyz points, so we start from there.
             var points = node.GetPoints();
             //just in case that onePerFace normals exist, let's access the normal once rather than n times.
-            XYZ arbitraryNormalFromFace = GetonePerFaceNormal();
+            XYZ arbitraryNormalFromFace = GetOnePerFaceNormal();
 
             for (int pointIndex = 0; pointIndex < points.Count; pointIndex++)
             {
@@ -75,7 +75,7 @@ namespace TordaTro.Exporter.Converters
         /// Gets the normal for <see cref="DistributionOfNormals.OnePerFace"/>
         /// </summary>
         /// <returns></returns>
-        private XYZ GetonePerFaceNormal()
+        private XYZ GetOnePerFaceNormal()
         {
             XYZ arbitraryNormalFromFace = XYZ.Zero;
 

@@ -94,27 +94,27 @@ namespace TordaTro.Exporter.Converters
             XYZ[] triangleFaceCollection = new XYZ[3];
 
             //morphological segmentation: mesh -> triangles -> vertices.
-            for (int iterateTriangles = 0; iterateTriangles < mesh.NumTriangles; iterateTriangles++)
+            for (int triangleIndex = 0; triangleIndex < mesh.NumTriangles; triangleIndex++)
             {
-                MeshTriangle triangle = mesh.get_Triangle(iterateTriangles);
+                MeshTriangle triangle = mesh.get_Triangle(triangleIndex);
 
-                for (int triangleVertices = 0; triangleVertices < 3; triangleVertices++)
+                for (int vertexIndex = 0; vertexIndex < 3; vertexIndex++)
                 {
                     // Only the transform's Scale is applied to the vertices; its rotation and
                     // translation are not.
-                    triangleFaceCollection[triangleVertices] = transform.Scale * triangle.get_Vertex(triangleVertices);
+                    triangleFaceCollection[vertexIndex] = transform.Scale * triangle.get_Vertex(vertexIndex);
                 }
 
                 // The normal is turned by the same inverse project transform as the points.
-                XYZ meshCrossProduct = projectTransformInverse.OfVector(CrossProductFromTriangle(triangleFaceCollection));
+                XYZ normal = projectTransformInverse.OfVector(CrossProductFromTriangle(triangleFaceCollection));
 
                 int presentVertexInMesh = meshWrapper.Vertices.Count;
 
                 //We are going to add vertices n times in order to replicate the triangle, and 
                 //normals are going to be shared by default. After that, we keep on processing all vertices.
-                meshWrapper.Vertices.Add(new Vertex(projectTransformInverse.OfPoint(triangleFaceCollection[0]), meshCrossProduct));
-                meshWrapper.Vertices.Add(new Vertex(projectTransformInverse.OfPoint(triangleFaceCollection[1]), meshCrossProduct));
-                meshWrapper.Vertices.Add(new Vertex(projectTransformInverse.OfPoint(triangleFaceCollection[2]), meshCrossProduct));
+                meshWrapper.Vertices.Add(new Vertex(projectTransformInverse.OfPoint(triangleFaceCollection[0]), normal));
+                meshWrapper.Vertices.Add(new Vertex(projectTransformInverse.OfPoint(triangleFaceCollection[1]), normal));
+                meshWrapper.Vertices.Add(new Vertex(projectTransformInverse.OfPoint(triangleFaceCollection[2]), normal));
 
                 meshWrapper.Faces.Add(new DataStructures.Face(presentVertexInMesh, presentVertexInMesh + 1,
                     presentVertexInMesh + 2));
@@ -129,9 +129,9 @@ namespace TordaTro.Exporter.Converters
         {
             //find the common normal.
             XYZ vectorAB = vertices[1] - vertices[0];
-            XYZ vectorUsAB = vertices[2] - vertices[0];
+            XYZ vectorAC = vertices[2] - vertices[0];
 
-            return vectorAB.CrossProduct(vectorUsAB).Normalize();
+            return vectorAB.CrossProduct(vectorAC).Normalize();
         }
     }
 }

@@ -324,10 +324,10 @@ namespace TordaTro.Exporter.Converters
                 }
             }
 
-            var ticked = new List<Face>();
-            ticked.AddRange(facesTicked.Where((pair) => { return !pair.Value; }).Select((pair) => { return pair.Key; }));
+            var keptFaces = new List<Face>();
+            keptFaces.AddRange(facesTicked.Where((pair) => { return !pair.Value; }).Select((pair) => { return pair.Key; }));
             mesh.Faces.Clear();
-            mesh.Faces.AddRange(ticked);
+            mesh.Faces.AddRange(keptFaces);
         }
     }
 }

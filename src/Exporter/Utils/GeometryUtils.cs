@@ -45,26 +45,26 @@ namespace TordaTro.Exporter.Utils
 
             foreach (Face face in meshWrapper.Faces)
             {
-                var edge0 = meshWrapper.Vertices[face.Index0];
-                var edge1 = meshWrapper.Vertices[face.Index1];
+                var vertex0 = meshWrapper.Vertices[face.Index0];
+                var vertex1 = meshWrapper.Vertices[face.Index1];
                 
-                var is0InsideBBox = IsPointInsideBbox(bbox, edge0.Position, ignoreZ);
-                var is1InsideBBox = IsPointInsideBbox(bbox, edge1.Position, ignoreZ);
+                var is0InsideBBox = IsPointInsideBbox(bbox, vertex0.Position, ignoreZ);
+                var is1InsideBBox = IsPointInsideBbox(bbox, vertex1.Position, ignoreZ);
                 // Each end outside the bbox is cut where the segment enters the bbox from that end.
-                var intersection0 = is0InsideBBox ? null : GetLineBboxIntersection(bbox.Min, bbox.Max, edge0.Position, edge1.Position, true);
-                var intersection1 = is1InsideBBox ? null : GetLineBboxIntersection(bbox.Min, bbox.Max, edge1.Position, edge0.Position, true);
+                var intersection0 = is0InsideBBox ? null : GetLineBboxIntersection(bbox.Min, bbox.Max, vertex0.Position, vertex1.Position, true);
+                var intersection1 = is1InsideBBox ? null : GetLineBboxIntersection(bbox.Min, bbox.Max, vertex1.Position, vertex0.Position, true);
 
                 if (is0InsideBBox || is1InsideBBox || intersection0 != null && intersection1 != null) // the segment reaches into the bbox
                 {
                     // A cut end gets a new vertex, so a vertex shared with a neighbouring segment
                     // keeps its position for that segment.
-                    if (intersection0 != null) edge0 = new Vertex(intersection0);
-                    if (intersection1 != null) edge1 = new Vertex(intersection1);
+                    if (intersection0 != null) vertex0 = new Vertex(intersection0);
+                    if (intersection1 != null) vertex1 = new Vertex(intersection1);
                     // Each kept segment gets its own two vertices, so shared vertices are
                     // duplicated.
                     var faceIndex = (intersectedVertices.Count);
-                    intersectedVertices.Add(edge0); 
-                    intersectedVertices.Add(edge1);
+                    intersectedVertices.Add(vertex0); 
+                    intersectedVertices.Add(vertex1);
                     intersectedFaces.Add(new Face(faceIndex, faceIndex+1));
                 }
             }

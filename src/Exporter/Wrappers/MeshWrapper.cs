@@ -80,9 +80,9 @@ namespace TordaTro.Exporter.Wrappers
         private List<float> Get3DRepoNormals()
         {
             var result = new List<float>();
-            foreach (Vertex vertek in Vertices)
+            foreach (Vertex vertex in Vertices)
             {
-                result.AddRange(vertek.Get3DRepoNormal());
+                result.AddRange(vertex.Get3DRepoNormal());
             }
 
             // null instead of an empty list tells the file writer there are no normals.

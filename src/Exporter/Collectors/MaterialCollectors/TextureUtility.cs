@@ -137,10 +137,10 @@ namespace TordaTro.Exporter.Collectors.MaterialCollectors
 
             var textureTransform = GetTextureTransform(textureAsset);
 
-            materialWrapper.TextureWrapper = new TextureWrapper(AddToTextureToExporter(texturePath), textureTransform);
+            materialWrapper.TextureWrapper = new TextureWrapper(AddTextureToExporter(texturePath), textureTransform);
         }
 
-        private int AddToTextureToExporter(string pathToTexture)
+        private int AddTextureToExporter(string pathToTexture)
         {
             // Files are keyed by their resolved full path. Materials sharing a file reuse one
             // exporter index and the image is read only once.
@@ -155,7 +155,7 @@ namespace TordaTro.Exporter.Collectors.MaterialCollectors
 
         private Transform GetTextureTransform(Asset textureAsset)
         {
-            var reuslt = Transform.Identity;
+            var result = Transform.Identity;
             double scaleX = 1;
             double scaleY = 1;
             // https://www.revitapidocs.com/2024/06b8c2cc-8150-e4f8-a220-7b4ba26214ab.htm
@@ -169,12 +169,12 @@ namespace TordaTro.Exporter.Collectors.MaterialCollectors
                 // identity, with no offset or rotation applied.
                 if (scaleX != 0 && scaleY != 0)
                 {
-                    reuslt.BasisX = new XYZ(1 / scaleX, 0, 0);
-                    reuslt.BasisY = new XYZ(0, 1 / scaleY, 0);
+                    result.BasisX = new XYZ(1 / scaleX, 0, 0);
+                    result.BasisY = new XYZ(0, 1 / scaleY, 0);
                 }
                 else
                 {
-                    return reuslt;
+                    return result;
                 }
             }
 
@@ -189,7 +189,7 @@ namespace TordaTro.Exporter.Collectors.MaterialCollectors
                 // The offset is in model units and is divided by the tile size to get texture
                 // units. Example: offset 1 ft with a 2 ft tile gives an origin of -0.5. If the
                 // scale properties are missing, scale stays 1 and the offset is used unscaled.
-                reuslt.Origin = new XYZ(-offsetX / scaleX, -offsetY / scaleY, 0);
+                result.Origin = new XYZ(-offsetX / scaleX, -offsetY / scaleY, 0);
             }
 
             // https://www.revitapidocs.com/2024/84ad65fa-fb76-c1f1-b5da-5c1cb74c860a.htm
@@ -198,10 +198,10 @@ namespace TordaTro.Exporter.Collectors.MaterialCollectors
                 // The angle value is taken as degrees and converted to radians. Rotation is
                 // multiplied after scale and offset.
                 var rotationAngleInRadians = rotationAngle.Value * (Math.PI / 180);
-                reuslt *= Transform.CreateRotation(XYZ.BasisZ, rotationAngleInRadians);
+                result *= Transform.CreateRotation(XYZ.BasisZ, rotationAngleInRadians);
             }
 
-            return reuslt;
+            return result;
         }
 
         private string NormalizePathToTexture(string pathToTexture)
@@ -300,22 +300,22 @@ namespace TordaTro.Exporter.Collectors.MaterialCollectors
         {
             // Only the first line starting with the property name is used. A missing line yields
             // no paths.
-            var additionalPathsProptery = File.ReadAllLines(iniFileName).FirstOrDefault(line => line.StartsWith(additionalPathsPropertyName));
-            string[] addtionalPaths = new string[] { };
-            if (!string.IsNullOrEmpty(additionalPathsProptery))
+            var additionalPathsProperty = File.ReadAllLines(iniFileName).FirstOrDefault(line => line.StartsWith(additionalPathsPropertyName));
+            string[] additionalPaths = new string[] { };
+            if (!string.IsNullOrEmpty(additionalPathsProperty))
             {
-                addtionalPaths = additionalPathsProptery.Replace("AdditionalRenderAppearancePaths=", string.Empty).Split(new char[] { '|' });
+                additionalPaths = additionalPathsProperty.Replace("AdditionalRenderAppearancePaths=", string.Empty).Split(new char[] { '|' });
                 
                 // paths from ini ares relative to the Revit, so it is must be converted to an absolute path
-                for (int i = 0; i < addtionalPaths.Length; i++)
+                for (int i = 0; i < additionalPaths.Length; i++)
                 {
                     // GetFullPath also normalises ".." segments. A rooted entry replaces revitPath
                     // in Path.Combine.
-                    addtionalPaths[i] = Path.GetFullPath(Path.Combine(revitPath, addtionalPaths[i]));
+                    additionalPaths[i] = Path.GetFullPath(Path.Combine(revitPath, additionalPaths[i]));
                 }
             }
 
-            return addtionalPaths;
+            return additionalPaths;
         }
     }
 }
