@@ -137,20 +137,20 @@ namespace TordaTro.eventHandlers
 			XYZ Max = clipbox.Max;
 			XYZ MinMaxZ = new XYZ(Min.X, Min.Y, Max.Z);
 			XYZ MinMaxY = new XYZ(Min.X, Max.Y, Min.Z);
-			XYZ MaxMinZ = new XYZ(Max.X, Min.Y, Max.Z);
-			XYZ MaxMinY = new XYZ(Max.X, Max.Y, Min.Z);
+			XYZ MaxMinY = new XYZ(Max.X, Min.Y, Max.Z);
+			XYZ MaxMinZ = new XYZ(Max.X, Max.Y, Min.Z);
 			List<Clip> Planes = new List<Clip>();
 
 			// Each triple names three box corners on one face; their order fixes the normal's sign
 			// through the cross product.
 			XYZ[][] planePoints = new XYZ[][]
 			{
-				new XYZ[] { Min, MinMaxZ, MaxMinZ },
+				new XYZ[] { Min, MinMaxZ, MaxMinY },
 				new XYZ[] { Min, MinMaxZ, MinMaxY },
-				new XYZ[] { MinMaxY, MaxMinY, Max },
-				new XYZ[] { MinMaxZ, MaxMinZ, Max },
-				new XYZ[] { MaxMinZ, Max, MaxMinY },
-				new XYZ[] { Min, MinMaxY, MaxMinY}
+				new XYZ[] { MinMaxY, MaxMinZ, Max },
+				new XYZ[] { MinMaxZ, MaxMinY, Max },
+				new XYZ[] { MaxMinY, Max, MaxMinZ },
+				new XYZ[] { Min, MinMaxY, MaxMinZ}
 			};
 
 			// The clip direction alternates between -1 and 1 across the six faces, so reordering

@@ -441,8 +441,8 @@ namespace TordaTro.dataStructures
           {
             tempSecBox = CreateSectionBox(bbox, this._currentDoc, units, view.clippingPlanes, out rotatedClipsUsed);
           }
-          var secbox = CreateNewViewOrientation(this._currentDoc, units, eye, up, fwd);
-          this.eventManager.SetViewpoint(secbox, tempSecBox, view.camera.IsPerspective(), Utility.ToFoot(units, view.camera.size));
+          var orientation = CreateNewViewOrientation(this._currentDoc, units, eye, up, fwd);
+          this.eventManager.SetViewpoint(orientation, tempSecBox, view.camera.IsPerspective(), Utility.ToFoot(units, view.camera.size));
         }
         catch (Exception ex)
         {
@@ -457,42 +457,42 @@ namespace TordaTro.dataStructures
     }
 
     /// <summary>
-    /// Returns the 12 edges of the axis-aligned box from min corner abc to max corner xyz.
+    /// Returns the 12 edges of the axis-aligned box from the min corner to the max corner.
     /// </summary>
-    private Tuple<XYZ, XYZ>[] GenerateBoundaryLines(XYZ abc, XYZ xyz)
+    private Tuple<XYZ, XYZ>[] GenerateBoundaryLines(XYZ min, XYZ max)
     {
-      var minX = abc.X;
-      var minY = abc.Y;
-      var minZ = abc.Z;
-      var maxX = xyz.X;
-      var maxY = xyz.Y;
-      var maxZ = xyz.Z;
+      var minX = min.X;
+      var minY = min.Y;
+      var minZ = min.Z;
+      var maxX = max.X;
+      var maxY = max.Y;
+      var maxZ = max.Z;
 
-      var xyZ = new XYZ(maxX, minY, minZ);
-      var Xyz = new XYZ(maxX, maxY, minZ);
-      var XYz = new XYZ(minX, maxY, minZ);
-      var XyZ = new XYZ(minX, maxY, maxZ);
-      var xYZ = new XYZ(minX, minY, maxZ);
-      var xyZ1 = new XYZ(maxX, minY, maxZ);
+      var maxXCorner = new XYZ(maxX, minY, minZ);
+      var maxXYCorner = new XYZ(maxX, maxY, minZ);
+      var maxYCorner = new XYZ(minX, maxY, minZ);
+      var maxYZCorner = new XYZ(minX, maxY, maxZ);
+      var maxZCorner = new XYZ(minX, minY, maxZ);
+      var maxXZCorner = new XYZ(maxX, minY, maxZ);
 
       var lineList = new Tuple<XYZ, XYZ>[]
       {
         // Bottom Square
-        new Tuple<XYZ, XYZ>(abc, xyZ),
-        new Tuple<XYZ, XYZ>(abc, XYz),
-        new Tuple<XYZ, XYZ>(abc, xYZ),
+        new Tuple<XYZ, XYZ>(min, maxXCorner),
+        new Tuple<XYZ, XYZ>(min, maxYCorner),
+        new Tuple<XYZ, XYZ>(min, maxZCorner),
         // middle Square, closer to bottom Square
-        new Tuple<XYZ, XYZ>(xyZ, Xyz),
-        new Tuple<XYZ, XYZ>(xyZ, xyZ1),
-        new Tuple<XYZ, XYZ>(XYz, Xyz),
-        new Tuple<XYZ, XYZ>(XYz, XyZ),
+        new Tuple<XYZ, XYZ>(maxXCorner, maxXYCorner),
+        new Tuple<XYZ, XYZ>(maxXCorner, maxXZCorner),
+        new Tuple<XYZ, XYZ>(maxYCorner, maxXYCorner),
+        new Tuple<XYZ, XYZ>(maxYCorner, maxYZCorner),
         // middle square, closer to top square
-        new Tuple<XYZ, XYZ>(xYZ, xyZ1),
-        new Tuple<XYZ, XYZ>(xYZ, XyZ),
+        new Tuple<XYZ, XYZ>(maxZCorner, maxXZCorner),
+        new Tuple<XYZ, XYZ>(maxZCorner, maxYZCorner),
         // top Square
-        new Tuple<XYZ, XYZ>(xyz, xyZ1),
-        new Tuple<XYZ, XYZ>(xyz, Xyz),
-        new Tuple<XYZ, XYZ>(xyz, XyZ)
+        new Tuple<XYZ, XYZ>(max, maxXZCorner),
+        new Tuple<XYZ, XYZ>(max, maxXYCorner),
+        new Tuple<XYZ, XYZ>(max, maxYZCorner)
       };
       return lineList;
     }
@@ -502,25 +502,25 @@ namespace TordaTro.dataStructures
     /// </summary>
     private void DetermineBoundingBox(List<XYZ> points, out XYZ currentMin, out XYZ currentMax)
     {
-      var xS = points[0].X;
-      var yS = points[0].Y;
-      var zS = points[0].Z;
-      var xE = points[0].X;
-      var yE = points[0].Y;
-      var zE = points[0].Z;
+      var minX = points[0].X;
+      var minY = points[0].Y;
+      var minZ = points[0].Z;
+      var maxX = points[0].X;
+      var maxY = points[0].Y;
+      var maxZ = points[0].Z;
 
       foreach (var point in points)
       {
-        xS = xS < point.X ? xS : point.X;
-        yS = yS < point.Y ? yS : point.Y;
-        zS = zS < point.Z ? zS : point.Z;
-        xE = xE > point.X ? xE : point.X;
-        yE = yE > point.Y ? yE : point.Y;
-        zE = zE > point.Z ? zE : point.Z;
+        minX = minX < point.X ? minX : point.X;
+        minY = minY < point.Y ? minY : point.Y;
+        minZ = minZ < point.Z ? minZ : point.Z;
+        maxX = maxX > point.X ? maxX : point.X;
+        maxY = maxY > point.Y ? maxY : point.Y;
+        maxZ = maxZ > point.Z ? maxZ : point.Z;
       }
 
-      currentMin = new XYZ(xS, yS, zS);
-      currentMax = new XYZ(xE, yE, zE);
+      currentMin = new XYZ(minX, minY, minZ);
+      currentMax = new XYZ(maxX, maxY, maxZ);
     }
 
     /// <summary>
@@ -553,8 +553,8 @@ namespace TordaTro.dataStructures
       hasNonAxisAlignedSection = false;
       if (doc.ActiveView is View3D)
       {
-        var abc = _bbox.Min;
-        var xyz = _bbox.Max;
+        var min = _bbox.Min;
+        var max = _bbox.Max;
         foreach (var clip in clippingPlanes)
         {
           var normal = new XYZ(clip.normal[0], -clip.normal[2], clip.normal[1]);
@@ -571,7 +571,7 @@ namespace TordaTro.dataStructures
           clipVector = bbox.Transform.Inverse.OfPoint(TransformPt(units, clipVector, doc));
           //get lines for clips
 
-          var lineList = GenerateBoundaryLines(abc, xyz);
+          var lineList = GenerateBoundaryLines(min, max);
 
           //clip bounding box
           var intersectionsOrCorners = new List<XYZ>();
@@ -625,13 +625,13 @@ namespace TordaTro.dataStructures
           if (intersectionsOrCorners.Count > 0)
           {
 
-            DetermineBoundingBox(intersectionsOrCorners, out abc, out xyz);
+            DetermineBoundingBox(intersectionsOrCorners, out min, out max);
           }
         }
 
         var secbox = new BoundingBoxXYZ();
-        secbox.Min = abc;
-        secbox.Max = xyz;
+        secbox.Min = min;
+        secbox.Max = max;
         // The box keeps the view's transform, since its bounds were worked out in that local
         // frame.
         secbox.Transform = _bbox.Transform;
