@@ -56,8 +56,7 @@ namespace TordaTro.EventHandlers
                 {
 					FamilyInstance pinInstance = uidoc.Document.Create.NewFamilyInstance(Pin.Item1, pinSymbol, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
 
-					Color col= Pin.Item2;
-					uidoc.ActiveView.SetElementOverrides(pinInstance.Id, ColorHelper.GeneratePinOGS(col, uidoc.Document));
+					uidoc.ActiveView.SetElementOverrides(pinInstance.Id, ColorHelper.GeneratePinOGS(Pin.Item2, uidoc.Document));
 					pinInstances.Add(pinInstance);
                 }
 				

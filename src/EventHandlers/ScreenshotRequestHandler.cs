@@ -65,7 +65,7 @@ namespace TordaTro.EventHandlers
 					int height = windowRect.Bottom - windowRect.Top;
 					int width = windowRect.Right - windowRect.Left;
 					using Bitmap bmp = new Bitmap(width, height, PixelFormat.Format32bppArgb);
-					using System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(bmp as System.Drawing.Image);
+					using System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(bmp);
 					// Copies whatever is on screen at that rectangle, so anything covering the
 					// view window is captured too.
 					graphics.CopyFromScreen(windowRect.Left, windowRect.Top, 0, 0, new System.Drawing.Size(width, height), CopyPixelOperation.SourceCopy);

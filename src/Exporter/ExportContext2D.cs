@@ -100,7 +100,7 @@ namespace TordaTro.Exporter
 
             // For plan views tied to a level, every vertex is raised to that level's elevation.
             // For example, a level at 10 ft places all linework at Z = 10.
-            if (viewToExport is ViewPlan viewPlan && viewPlan.GenLevel is not null && viewPlan.GenLevel.ProjectElevation is double)
+            if (viewToExport is ViewPlan viewPlan && viewPlan.GenLevel is not null)
             {
                 geometryLinesMesh.Vertices.ForEach(v => v.Position = new XYZ(v.Position.X, v.Position.Y, viewPlan.GenLevel.ProjectElevation));
                 annotationsLinesMesh.Vertices.ForEach(v => v.Position = new XYZ(v.Position.X, v.Position.Y, viewPlan.GenLevel.ProjectElevation));

@@ -103,7 +103,7 @@ namespace TordaTro.Exporter
                 {
                     View view = exportInputData.GetTopViewToExport();
                     CustomExporter exporter = GetCustomExporter(view);
-                    progressMsgUpdate(("Exporting " + view.Name));
+                    progressMsgUpdate("Exporting " + view.Name);
                     exporter.Export(view);
                     // The view is dequeued only after Export returns, so the count stays in step
                     // with viewsExported for progress.

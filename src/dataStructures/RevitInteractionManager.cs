@@ -528,9 +528,9 @@ namespace TordaTro.dataStructures
     /// </summary>
     private bool IsAxisAligned(XYZ vector)
     {
-      var xIsZero = Math.Abs(vector.X) < ((double)1e-5);
-      var yIsZero = Math.Abs(vector.Y) < ((double)1e-5);
-      var zIsZero = Math.Abs(vector.Z) < ((double)1e-5);
+      var xIsZero = Math.Abs(vector.X) < 1e-5;
+      var yIsZero = Math.Abs(vector.Y) < 1e-5;
+      var zIsZero = Math.Abs(vector.Z) < 1e-5;
       return (xIsZero && yIsZero) || (xIsZero && zIsZero) || (yIsZero && zIsZero);
     }
 
@@ -577,8 +577,7 @@ namespace TordaTro.dataStructures
           var intersectionsOrCorners = new List<XYZ>();
           foreach (var line in lineList)
           {
-            var normalizedStartEnd = (line.Item2 - line.Item1).Normalize();
-            var lineVector = normalizedStartEnd;
+            var lineVector = (line.Item2 - line.Item1).Normalize();
             var dotProduct = lineVector.DotProduct(normal);
             //shortcut
             var cornerAdded = false;
@@ -587,9 +586,9 @@ namespace TordaTro.dataStructures
             {
               //dot the line that intersects the plane normal with a vector from the beginning of the plane
               //to the beginning of the intersecting line
-              var operand = ((clipVector) - line.Item1).DotProduct(normal);
+              var operand = (clipVector - line.Item1).DotProduct(normal);
               var parameter = operand / dotProduct;
-              var intersection = (line.Item1) + (lineVector) * parameter;
+              var intersection = line.Item1 + lineVector * parameter;
               //check if intersection actually intersects
               var lineLength = Math.Abs(line.Item1.DistanceTo(line.Item2));
               var intersectionLength = Math.Abs(line.Item1.DistanceTo(intersection));
@@ -671,8 +670,7 @@ namespace TordaTro.dataStructures
         eye = this.TransformPt(units, eye, doc);
         up = this.TransformVector(units, up, doc).Normalize();
         fwd = this.TransformVector(units, fwd, doc).Normalize();
-        var o = new ViewOrientation3D(eye, up, fwd);
-        return o;
+        return new ViewOrientation3D(eye, up, fwd);
       }
       return null;
     }

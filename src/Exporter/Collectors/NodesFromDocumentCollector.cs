@@ -182,7 +182,7 @@ namespace TordaTro.Exporter.Collectors
         {
             // The key combines level and category name, so the same category on two levels gets
             // two separate nodes.
-            return $"{element.LevelId.ToString()}:{element.Category.Name.ToString()}";
+            return $"{element.LevelId}:{element.Category.Name}";
         }
 
         /// <summary>

@@ -41,14 +41,13 @@ namespace TordaTro.Exporter.Converters
         {
             // The font height is scaled up by 32 before layout; GetGraphicsPath divides
             // coordinates by internalScale (40) afterwards, so a 0.01 font height gives 0.32 here.
-            float scaledFontHeight = (32) * (float)textNode.FontHeight;
+            float scaledFontHeight = 32 * (float)textNode.FontHeight;
             // The note's text, with the last character removed and every other "\r" widened to
             // "\r\n".
             string plainText = GetSanitisedPlainText(textNode);
             var origin = GetBoundingRectangle(textNode, internalScale, scaledFontHeight);
             using var format = GetStringFormat(textNode);
-            // Style 0 is FontStyle.Regular.
-            using GraphicsPath graphicsPath = GetGraphicsPath(plainText, centerLineTextFontFamily, 0, scaledFontHeight, origin, format);
+            using GraphicsPath graphicsPath = GetGraphicsPath(plainText, centerLineTextFontFamily, (int)FontStyle.Regular, scaledFontHeight, origin, format);
             var mesh = GetMeshWrapperFromGraphicsPath(graphicsPath);
 
             // Merging duplicate vertices has to come before CleanFaces, because flipped and

@@ -62,7 +62,7 @@ namespace TordaTro.Exporter.Utils
                     if (intersection1 != null) vertex1 = new Vertex(intersection1);
                     // Each kept segment gets its own two vertices, so shared vertices are
                     // duplicated.
-                    var faceIndex = (intersectedVertices.Count);
+                    var faceIndex = intersectedVertices.Count;
                     intersectedVertices.Add(vertex0); 
                     intersectedVertices.Add(vertex1);
                     intersectedFaces.Add(new Face(faceIndex, faceIndex+1));

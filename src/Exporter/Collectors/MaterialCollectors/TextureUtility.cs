@@ -304,7 +304,7 @@ namespace TordaTro.Exporter.Collectors.MaterialCollectors
             string[] additionalPaths = new string[] { };
             if (!string.IsNullOrEmpty(additionalPathsProperty))
             {
-                additionalPaths = additionalPathsProperty.Replace("AdditionalRenderAppearancePaths=", string.Empty).Split(new char[] { '|' });
+                additionalPaths = additionalPathsProperty.Replace(additionalPathsPropertyName + "=", string.Empty).Split(new char[] { '|' });
                 
                 // paths from ini ares relative to the Revit, so it is must be converted to an absolute path
                 for (int i = 0; i < additionalPaths.Length; i++)
